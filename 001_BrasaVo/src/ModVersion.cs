@@ -1,0 +1,6 @@
+namespace BrasaVo {
+    /// <summary>
+    /// Must match the plugin's declared version.
+    /// </summary>
+    internal static class ModVersion { public const string Value = "1.0.10"; }
+}
