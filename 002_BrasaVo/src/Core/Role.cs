@@ -11,6 +11,12 @@ namespace BrasaVo.Core
         Unknown,
         DedicatedServer,
         Host,
-        Client
+        Client,
+
+        /// <summary>A name of other versions for Unknown.</summary>
+        None = Unknown,
+
+        /// <summary>Roles this Core never sets.</summary>
+        Off = 100, Rumble = 101
     }
 }

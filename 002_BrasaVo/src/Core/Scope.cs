@@ -7,6 +7,9 @@ namespace BrasaVo.Core
         Server,
 
         /// <summary>Each player's own.</summary>
-        Player
+        Player,
+
+        /// <summary>Names of other versions: Own, Local and Client mean Player, World means Server.</summary>
+        Own = Player, Local = Player, Client = Player, World = Server
     }
 }

@@ -205,7 +205,7 @@ namespace BrasaVo.Core
             new Dictionary<string, SettingBase>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Registers a setting a feature owns, under the feature's name and the entry's key.</summary>
-        public static Setting<T> Register<T>(string feature, ConfigEntry<T> entry, Scope scope, string description = null)
+        public static Setting<T> Register<T>(string feature, ConfigEntry<T> entry, Scope scope = Scope.Server, string description = null)
         {
             if (entry == null) throw new ArgumentNullException(nameof(entry));
             var setting = new Setting<T>(feature, entry.Definition.Key, entry, scope, description);
