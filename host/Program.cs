@@ -53,6 +53,7 @@ namespace BrasaVo.Host
             Game.StandInPlayerName = Opt("name", "Player");
             ZNet.StandInUserId = Opt("id", Game.StandInPlayerName);
             Localization.StandInLanguage = Opt("language", "English");
+            if (o.TryGetValue("device", out string device)) SystemInfo.deviceUniqueIdentifier = device;
 
             string plugins = Path.GetFullPath(Opt("plugins", AppContext.BaseDirectory));
             var assemblies = Directory.GetFiles(plugins, "BrasaVo.*.dll").Where(f => !f.EndsWith(".Tests.dll")).OrderBy(f => f).Select(Load).ToList();
@@ -70,6 +71,8 @@ namespace BrasaVo.Host
             _ = Localization.instance;
             new GameObject("_Console", typeof(Console));
             new GameObject("_Session", typeof(ZoneSystem), typeof(MessageHud), typeof(ZNet), typeof(Game));
+            new GameObject("_Env", typeof(EnvMan));
+            if (!ZNet.StandInDedicated) new GameObject("_Hud", typeof(Minimap), typeof(Hud), typeof(TextInput));
 
             new Thread(() =>
             {

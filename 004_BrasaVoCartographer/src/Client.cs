@@ -18,7 +18,7 @@ namespace BrasaVo.Cartographer
         private static readonly List<Pin> PendingPins = new List<Pin>();
         private static readonly List<int> PendingPixels = new List<int>();
         private static readonly Dictionary<string, double> Proposed = new Dictionary<string, double>();
-        internal static readonly List<(Pin pin, double since)> NewMarks = new List<(Pin, double)>();
+        internal static readonly List<(Pin Pin, double When)> NewMarks = new List<(Pin, double)>();
 
         // The covered ground as the server reports it, one group of shapes per piece, keyed by
         // that piece's id. Cover is the flattened list the overlay paints from.

@@ -81,7 +81,7 @@ namespace BrasaVo.Cartographer
         private static int Mod(int a, int m) { return ((a % m) + m) % m; }
 
         /// <summary>Every colour the ground drawing writes.</summary>
-        internal static (Color earth, Color soil, Color furrow, Color cobble, Color mortar, Color cobbleline) MadeColours
+        internal static (Color Wall, Color Floor, Color Roof, Color Stone, Color Shade, Color Light) MadeColours
         {
             get { return (Earth, Soil, Furrow, Cobble, Mortar, CobbleLine); }
         }

@@ -845,7 +845,7 @@ namespace BrasaVo.Cartographer
                 mids.Add(Player.m_localPlayer.transform.position);
             }
             // Each player's tile has a square of 2 x span + 1 tiles on a side looked at around it.
-            var span = Mathf.CeilToInt(WatchReach / Detail.Tile);
+            var span = Mathf.CeilToInt(WatchReach / Detail.TileSize);
             var around = new HashSet<long>();
             foreach (var mid in mids)
             {

@@ -68,6 +68,15 @@ namespace BrasaVo.Cartographer
             Clear();
         }
 
+        /// <summary>The ground of a zone changed: its terrain object is looked for again on the next read.</summary>
+        public static void Forget(Vector2s zone)
+        {
+            if (Zones.TryGetValue(zone, out Zone held))
+            {
+                held.TerrainCheckedAt = float.MinValue;
+            }
+        }
+
         internal static void ObjectsIn(Vector2s zone, List<ZDO> into)
         {
             if (ZDOMan.instance == null)

@@ -435,7 +435,7 @@ namespace BrasaVo.Cartographer
                     {
                         _nextServer = now + 1;
                         Server.Tick();
-                        ServerWork.Instance.Tick(now);
+                        ServerWork.Instance.Tick((float)now);
                     }
                     if (CorePlugin.IsPlayerSide) PlayerTick(now);
                 }

@@ -271,7 +271,7 @@ namespace BrasaVo.Cartographer {
           if (Kinds.IsOneOff(prefab)) { link = found.m_uid; pos = found.GetPosition(); }
         }
       }
-      var existing = Pins.Same(kind, pos, link);
+      var existing = Pins.Same(kind, pos, link, Kinds.IsMined(prefab));
       // A pin with no thing behind it gets the thing that is now found for it.
       if (existing != null && tracked && existing.Link.IsNone() && !link.IsNone()
           && Kinds.SameFamily(StringExtensionMethods.GetStableHashCode(existing.Source ?? ""), prefab)) {

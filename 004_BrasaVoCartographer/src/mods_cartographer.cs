@@ -72,7 +72,7 @@ internal static class SightHud
             _next = Time.unscaledTime + 1f;
             // Only sightings that rule are kept. Slot i on screen always matches _rows[i], and
             // ShownForTest depends on that.
-            _rows = Detector.Status(player).Rows.FindAll(r => r.Rules);
+            _rows = Detector.Status(player).rows.FindAll(r => r.Rules);
         }
 
         // Our rows start on the line after the game's own icons. Entry hands back nothing

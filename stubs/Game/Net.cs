@@ -255,7 +255,7 @@ public partial class ZNet
         peer.m_rpc.Register<string>("Disconnect", (rpc, reason) =>
         {
             Debug.Log("Disconnected by the server: " + reason);
-            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, reason);
+            MessageHud.Show(reason);
         });
         peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => RPC_ZDOData(peer, pkg));
         ZRoutedRpc.instance.AddPeer(peer);

@@ -320,8 +320,13 @@ namespace UnityEngine
     public static class SystemInfo
     {
         static string id;
-        public static string deviceUniqueIdentifier => id ??= Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
-            File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName))).ToLowerInvariant();
+        /// <summary>This machine's; the host may name another computer (set).</summary>
+        public static string deviceUniqueIdentifier
+        {
+            get => id ??= Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
+                File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName))).ToLowerInvariant();
+            set => id = value;
+        }
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.OpenGLCore;
     }
 

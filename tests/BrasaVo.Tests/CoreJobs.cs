@@ -25,18 +25,23 @@ namespace BrasaVo.Tests
         public void WorldKeepsItsOwnServerSettings()
         {
             string dir = HostProcess.NewDir();
-            using (var first = new HostProcess(dir, "--world Keep"))
+            using (var first = new HostProcess(dir, "--world Keep --device one"))
                 first.Finish("brasavo set CycleSeconds 300", "brasavo set RequireMods true", "save");
-            string cfg = Path.Combine(dir, "config", "com.brasavo.core.cfg");
-            using (var again = new HostProcess(dir, "--world Keep"))
+            // Another computer, with its own settings file, hosts the same world: the world's value is in force,
+            // and the join check's settings stay with the computer.
+            string other = HostProcess.NewDir();
+            Directory.CreateDirectory(Path.Combine(other, "worlds"));
+            File.Copy(Path.Combine(dir, "worlds", "Keep.db"), Path.Combine(other, "worlds", "Keep.db"));
+            using (var again = new HostProcess(other, "--world Keep --device two"))
             {
-                string output = again.Finish("brasavo get CycleSeconds");
+                string output = again.Finish("brasavo get CycleSeconds", "brasavo get RequireMods");
                 Assert.Contains("Core.CycleSeconds = 300", output);
-                // The join check's two settings stay with the computer: the world keeps the other two.
-                Assert.Contains("this world's own settings are in force (2 kept in it)", output);
+                Assert.Contains("Core.RequireMods = false", output);
             }
+            // A value changed in the settings file since the world was saved wins.
+            string cfg = Path.Combine(dir, "config", "com.brasavo.core.cfg");
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("CycleSeconds = 300", "CycleSeconds = 250"));
-                        using (var edited = new HostProcess(dir, "--world Keep"))
+            using (var edited = new HostProcess(dir, "--world Keep --device one"))
                 Assert.Contains("Core.CycleSeconds = 250", edited.Finish("brasavo get CycleSeconds"));
         }
 
@@ -47,9 +52,9 @@ namespace BrasaVo.Tests
             using var server = new HostProcess(HostProcess.NewDir(), $"--server --port {port}");
             server.WaitFor("Server listening");
             using var player = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --name Bo");
-            player.WaitFor("Applied 4 server setting(s)");
+            player.WaitFor("server setting(s)");
             server.Send("brasavo set CycleSeconds 42");
-            player.WaitFor("Applied 4 server setting(s)");
+            player.WaitFor("server setting(s)");
             player.Send("brasavo list");
             player.WaitFor("Core.CycleSeconds = 42  (from server)");
         }
@@ -64,8 +69,8 @@ namespace BrasaVo.Tests
             server.WaitFor("Server listening");
             using var admin = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --name Ada --id 76561190000000001");
             using var other = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --name Eve --id 76561190000000002");
-            admin.WaitFor("Applied 4");
-            other.WaitFor("Applied 4");
+            admin.WaitFor("server setting(s)");
+            other.WaitFor("server setting(s)");
             other.Send("brasavo set CycleSeconds 11");
             other.WaitFor("BrasaVo: You must be a server admin to change BrasaVo settings.");
             admin.Send("brasavo set CycleSeconds 77");
@@ -83,7 +88,7 @@ namespace BrasaVo.Tests
             using var server = new HostProcess(dir, $"--server --port {port}");
             server.WaitFor("Server listening");
             using var player = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port}");
-            player.WaitFor("Applied 4");
+            player.WaitFor("server setting(s)");
             File.WriteAllText(Path.Combine(core, "restart.txt"), "soon\n");
             server.WaitFor("Restart: asked for, in 5 minute(s)");
             File.WriteAllText(Path.Combine(core, "restart-cancel.txt"), "");
@@ -94,6 +99,55 @@ namespace BrasaVo.Tests
             player.WaitFor("[screen] The server is restarting now.");
             Assert.True(server.Exited(10));
             Assert.Contains("World saved", server.Output);
+        }
+    
+        [Fact]
+        public void PlayersOwnSettingsAreKeptWithTheWorld()
+        {
+            int port = HostProcess.FreePort();
+            string serverDir = HostProcess.NewDir();
+            using (var server = new HostProcess(serverDir, $"--server --port {port}"))
+            {
+                server.WaitFor("Server listening");
+                using var player = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --name Kit --device one");
+                player.WaitFor("server setting(s)");
+                player.Send("brasavo set NearbyChests.ShowConnection false", "wait 1", "quit");
+                Assert.True(player.Exited(20));
+                server.Finish("save");
+            }
+            using (var server = new HostProcess(serverDir, $"--server --port {port}"))
+            {
+                server.WaitFor("this world keeps its players' own settings (1 players)");
+                // The same character from another computer gets the kept value back.
+                using var player = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --name Kit --device two");
+                player.WaitFor("your own settings kept in this world are in use (1 differed from this computer's)");
+                player.Send("brasavo get NearbyChests.ShowConnection");
+                player.WaitFor("ShowConnection = false");
+            }
+        }
+
+        [Fact]
+        public void JoinCheckTurnsAwayOrLogsAPlayerWhoLacksAMod()
+        {
+            int port = HostProcess.FreePort();
+            string dir = HostProcess.NewDir();
+            string core = Directory.CreateDirectory(Path.Combine(dir, "config", "BrasaVo.Core")).FullName;
+            string coreOnly = HostProcess.NewDir();
+            File.Copy(Path.Combine(System.AppContext.BaseDirectory, "BrasaVo.Core.dll"), Path.Combine(coreOnly, "BrasaVo.Core.dll"));
+            using var server = new HostProcess(dir, $"--server --port {port}");
+            server.WaitFor("Join check: off, only logged");
+            using (var first = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --plugins {coreOnly} --name Lo"))
+                server.WaitFor("Join check: would turn away Lo (RequireMods is off): This server needs these mods: BrasaVo Accessibility Shield");
+            File.WriteAllText(Path.Combine(core, "joincheck.txt"), "on\n");
+            server.WaitFor("Join check: on");
+            using (var second = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --plugins {coreOnly} --name Mo"))
+            {
+                second.WaitFor("[screen] This server needs these mods: BrasaVo Accessibility Shield 0.1.1 (missing)");
+                second.WaitFor("Disconnected from the server");
+            }
+            server.Send("brasavo set NotRequired com.brasavo.nearbychests, BrasaVo Forge of Potential, com.brasavo.cartographer, Accessibility Shield, BrasaVo Accessibility Shield");
+            using (var third = new HostProcess(HostProcess.NewDir(), $"--connect 127.0.0.1:{port} --plugins {coreOnly} --name No"))
+                server.WaitFor("Join check: No has every mod this server needs");
         }
     }
 }

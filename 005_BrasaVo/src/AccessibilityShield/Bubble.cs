@@ -48,7 +48,7 @@ namespace BrasaVo.AccessibilityShield
         public static readonly Color BoltColour = new Color(0.7f, 0.85f, 1f);
         public static bool Crackles =>
             (ShieldPlugin.Crackle == null || ShieldPlugin.Crackle.Value)
-            && !Settings.ReduceFlashingLights;
+            && !GameSettings.Settings.ReduceFlashingLights;
         /// <summary>An additive white material for the arcs, or null when the
         /// shader can't be found.</summary>
         private static Material _additive;

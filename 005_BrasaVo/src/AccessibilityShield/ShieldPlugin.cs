@@ -64,8 +64,8 @@ public class ShieldPlugin : BaseUnityPlugin
             new BepInEx.Configuration.ConfigDescription(
                 "How hard the lightning strikes a creature that attacks a raised shield, in percent of that "
                 + "creature's maximum health, before its own resistance to lightning. 0: no harm, only the "
-                + "stagger, for a creature the game can stagger."),
-                new BepInEx.Configuration.AcceptableValueRange<int>(0, 100)),
+                + "stagger, for a creature the game can stagger.",
+                new BepInEx.Configuration.AcceptableValueRange<int>(0, 100))),
             Scope.World);
 
         Key = Settings.Register(SettingsName, Config.Bind(Section, "Key", KeyCode.Z,
