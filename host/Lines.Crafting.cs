@@ -26,6 +26,7 @@ namespace BrasaVo.Host
             Piece.Requirement byIdol = Need(idol, 1, 1);
             byIdol.m_upgraderResource = CraftingStation.Upgrader.Upgrade;
             Recipe(db, "Recipe_SwordIron", sword, forge, byIdol);
+            Recipe(db, "Recipe_Idol", idol, workbench, Need(wood, 5, 0), Need(stone, 5, 0)).m_requireOnlyOneIngredient = true;
 
             Piece(scene, "piece_chest_wood", typeof(Container));
             Piece(scene, "piece_chest_private", typeof(Container)).GetComponent<Container>().m_private = true;
@@ -68,7 +69,7 @@ namespace BrasaVo.Host
         private static Piece.Requirement Need(GameObject item, int amount, int perLevel)
             => new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount, m_amountPerLevel = perLevel };
 
-        private static void Recipe(ObjectDB db, string name, GameObject item, CraftingStation station, params Piece.Requirement[] needs)
+        private static Recipe Recipe(ObjectDB db, string name, GameObject item, CraftingStation station, params Piece.Requirement[] needs)
         {
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = name;
@@ -76,6 +77,7 @@ namespace BrasaVo.Host
             recipe.m_craftingStation = station;
             recipe.m_resources = needs;
             db.m_recipes.Add(recipe);
+            return recipe;
         }
 
         private static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);

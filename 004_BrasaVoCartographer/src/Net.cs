@@ -315,7 +315,7 @@ namespace BrasaVo.Cartographer
                     && !Standing.StandsAt(pin.Source, pin.Pos)) continue;
                 // Patch pins are limited per report.
                 if (Kinds.PatchOf(pin.Kind, pin.Source) != null && ++seen > MaxPatches) continue;
-                Server.Offer(pin.Kind, pin.Source, pin.Pos, pin.Link, pin.Label);
+                Server.Offer(pin.Kind, pin.Source, pin.Pos, pin.Link, pin.Label, pin.Count, pin.MinedOut);
             }
             var size = pkg.ReadInt();
             var px = pkg.ReadInt();

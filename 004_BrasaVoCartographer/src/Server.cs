@@ -185,6 +185,7 @@ namespace BrasaVo.Cartographer {
       }
       DetailServer.Load(world);
       WorldRecord.ReadSightDefaults();
+      WorldRecord.ReadMinedOutCopies();
       GiveNewSightDefaults();
       Loaded = true;
       _loadedAt = Time.realtimeSinceStartup;
@@ -197,6 +198,7 @@ namespace BrasaVo.Cartographer {
       // be lost.
       SaveNow();
       DetailServer.Unload();
+      BaseCover.Unload();
       Loaded = false; Relinked = false; _readFailed = false; Missed.Clear();
       Ground.Clear();
       ServerWork.Instance.Reset();
@@ -237,7 +239,7 @@ namespace BrasaVo.Cartographer {
     }
 
     /// <summary>A pin shared by a player. Returns the pin kept for it, new or already there.</summary>
-    public static Pin Offer(string kind, string source, Vector3 pos, ZDOID link, string label = "") {
+    public static Pin Offer(string kind, string source, Vector3 pos, ZDOID link, string label = "", int count = 0, bool minedOut = false) {
       if (!Loaded || _readFailed || Kinds.Get(kind) == null) return null;
       // A linked mark is refused until Relink has run, because objects cannot be matched before
       // then.
@@ -251,7 +253,7 @@ namespace BrasaVo.Cartographer {
       }
       var prefab = StringExtensionMethods.GetStableHashCode(source ?? "");
       var tracked = Kinds.Tracked(prefab);
-      if (tracked) {
+      if (tracked && !minedOut) {
         if (!Relinked) return null;
         if (Kinds.Planted.Contains(prefab)) {
           // A one-off planted thing counts only off cultivated ground. Other planted kinds count
@@ -293,10 +295,15 @@ namespace BrasaVo.Cartographer {
           if ((kind == "portal" || kind == "grave") && (label ?? "") != (existing.Label ?? "")) {
             existing.Label = label ?? ""; Added.Add(existing); Changed();
           }
+          // A patch keeps the largest count a player reported for it.
+          if (Kinds.PatchOf(kind, source) != null && count > Kinds.Held(existing)) {
+            existing.Count = Mathf.Min(count, Kinds.MostCounted); if (!Added.Contains(existing)) Added.Add(existing); Changed();
+          }
         }
         return existing;
       }
-      var pin = new Pin { Id = _nextId++, Kind = kind, Source = source ?? "", Pos = pos, Link = link, Label = label ?? "" };
+      var pin = new Pin { Id = _nextId++, Kind = kind, Source = source ?? "", Pos = pos, Link = link, Label = label ?? "",
+        Count = Mathf.Clamp(count, 0, Kinds.MostCounted), MinedOut = minedOut, Crossed = minedOut };
       Pins.Add(pin);
       Added.Add(pin);
       Changed();
@@ -462,10 +469,31 @@ namespace BrasaVo.Cartographer {
       if (Relinked || !WorldReady || ZNetScene.instance == null) return;
       _keptAside = false; _takenOff.Length = 0; _takenOffCount = 0;
       _zoneObjects = new Dictionary<Vector2s, List<ZDO>>();
-      try { RelinkAll(); }
+      try { BringBackMinedOut(); RelinkAll(); }
       finally { _zoneObjects = null; if (_takenOffCount > 0) {
           Plugin.Log.LogInfo($"Cartographer: took off {_takenOffCount} marks as the world loaded (kept aside first in {System.IO.Path.GetFileName(_path ?? "")}.before-tidy.bak):\n" + _takenOff.ToString().TrimEnd());
         } _takenOff.Length = 0; } }
+
+    /// <summary>Once a world: ore mined out, that an older version took off, comes back crossed off
+    /// from the marks file's side copies, where nothing of it is left and no mark of its kind is.</summary>
+    private static void BringBackMinedOut() {
+      if (WorldRecord.MinedOutCopiesRead >= WorldRecord.CopiesReadNow || _path == null) return;
+      var back = 0;
+      foreach (var copy in new[] { _path + ".bak", _path + ".before-tidy.bak" }) {
+        var old = new PinSet();
+        try {
+          if (!System.IO.File.Exists(copy)) continue;
+          PinFile.Read(System.IO.File.ReadAllLines(copy).ToList(), System.IO.Path.GetFileName(copy), old, out _, new Explored(), new List<ZDOID>());
+        } catch (System.Exception ex) { Plugin.Log.LogWarning($"Cartographer: {copy} was not read for mined-out ore: {ex.Message}"); continue; }
+        foreach (var p in old.All.OrderBy(p => p.Id)) {
+          var prefab = StringExtensionMethods.GetStableHashCode(p.Source ?? "");
+          if (!Kinds.IsMined(prefab) || Pins.ById.ContainsKey(p.Id) || Pins.Near(p.Pos, Fold3).Any(q => q.Kind == p.Kind) || Nearest(prefab, p.Pos, Fold3, null) != null) continue;
+          if (Offer(p.Kind, p.Source, p.Pos, ZDOID.None, p.Label, p.Count, true)?.MinedOut == true) back++;
+        }
+      }
+      WorldRecord.KeepMinedOutCopiesRead();
+      if (back > 0) Plugin.Log.LogInfo($"Cartographer: {back} marks of ore mined out before brought back, crossed off, from the copies beside the marks file");
+    }
 
     private static void RelinkAll() {
       // taken is shared by every pass below, so one object is never tied to two marks.
@@ -521,7 +549,7 @@ namespace BrasaVo.Cartographer {
       }
 
       // Plots and buried things: one object per pin, the closest pairs first.
-      var all = Pins.All.Where(Family).OrderBy(p => p.Id).ToList();
+      var all = Pins.All.Where(p => Family(p) && !p.MinedOut).OrderBy(p => p.Id).ToList();
       var candidates = new List<(Pin, ZDO, float)>();
       foreach (var p in all) {
         var prefab = StringExtensionMethods.GetStableHashCode(p.Source ?? "");
@@ -625,15 +653,25 @@ namespace BrasaVo.Cartographer {
         // near.
         if (noted && !destroyed) {
           Missed.Remove(pin.Id);
-          Remove(pin.Id); continue;
+          GoneForGood(pin); continue;
         }
         // The first miss is timed; a mark still missing 15 seconds later is removed.
         if (!Missed.ContainsKey(pin.Id)) Missed[pin.Id] = now;
-        else if (give_up) { Missed.Remove(pin.Id); Remove(pin.Id); continue; }
+        else if (give_up) { Missed.Remove(pin.Id); GoneForGood(pin); continue; }
         if (noted) GoneLookAt = Mathf.Min(GoneLookAt, now + 3);
       }
       // Destroyed objects that no pin links to any more are forgotten.
       if (Destroyed.Count > 0) foreach (var id in Destroyed.Keys.Where(id => Pins.ByLink(id) == null).ToList()) Destroyed.Remove(id);
+    }
+
+    /// <summary>A thing gone for good: mined-out ore keeps its mark, crossed off, unless another
+    /// mark of its kind stands within Fold3 and marks the spot; anything else is taken off.</summary>
+    private static void GoneForGood(Pin pin) {
+      if (!Kinds.IsMined(StringExtensionMethods.GetStableHashCode(pin.Source ?? ""))
+          || Pins.Near(pin.Pos, Fold3).Any(q => q != pin && q.Kind == pin.Kind)) { Remove(pin.Id); return; }
+      Pins.Remove(pin.Id); pin.Link = ZDOID.None; pin.MinedOut = pin.Crossed = true; Pins.Add(pin);
+      if (!Added.Contains(pin)) Added.Add(pin);
+      Changed();
     }
 
     private static void HandOver(Pin p, ZDO next, HashSet<ZDOID> carrying) {

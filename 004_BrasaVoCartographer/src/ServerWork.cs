@@ -725,6 +725,7 @@ namespace BrasaVo.Cartographer
                 // The object is looked up before the game removes it, while its prefab can still
                 // be read.
                 Server.Destroying(uid, zdo.GetPrefab());
+                BaseCover.Destroying(uid);
             }
         }
     }
