@@ -128,15 +128,19 @@ namespace BrasaVo.Host
             Host.Say(words[1] + " at " + At(at));
         }
 
-        [Line("destroy", "destroy PREFAB X Z: the PREFAB nearest X Z is destroyed (mined, broken, taken); what it breaks into is left in its place")]
+        [Line("destroy", "destroy PREFAB X Z: the PREFAB nearest X Z is destroyed (mined, broken, caught); what it breaks into is left in its place")]
         private static void DestroyNear(string[] words)
         {
-            ZNetView view = Nearest<ZNetView>(words[1], Point(words, 2));
-            if (view == null) { Host.Say("no " + words[1] + " here"); return; }
-            Destructible breaks = view.GetComponent<Destructible>();
+            Vector3 at = Point(words, 2);
+            ZDO zdo = ZDOMan.instance.All.Where(z => z.GetPrefab() == words[1].GetStableHashCode())
+                .OrderBy(z => Utils.DistanceXZ(z.GetPosition(), at)).FirstOrDefault();
+            if (zdo == null) { Host.Say("no " + words[1] + " here"); return; }
+            Destructible breaks = ZNetScene.instance.GetPrefab(words[1])?.GetComponent<Destructible>();
             GameObject rest = breaks != null ? breaks.m_spawnWhenDestroyed : null;
-            Vector3 at = view.transform.position;
-            ZNetScene.instance.Destroy(view.gameObject);
+            at = zdo.GetPosition();
+            ZNetView view = ZNetScene.instance.FindInstance(zdo);
+            if (view != null) ZNetScene.instance.Destroy(view.gameObject);
+            else ZDOMan.instance.DestroyZDO(zdo);
             if (rest != null) Object.Instantiate(rest, at, Quaternion.identity);
             Host.Say(words[1] + " at " + At(at) + " destroyed" + (rest != null ? "; " + rest.name + " left in its place" : ""));
         }

@@ -151,8 +151,9 @@ namespace BrasaVo.Host
             Host.Say("closed");
         }
 
+        // The crafting window lists only the recipes in use.
         private static Recipe Find(string item)
-            => ObjectDB.instance.m_recipes.Find(r => r.m_item != null && r.m_item.gameObject.name == item);
+            => ObjectDB.instance.m_recipes.Find(r => r.m_enabled && r.m_item != null && r.m_item.gameObject.name == item);
 
         [Line("recipe", "recipe ITEM [N]: picks ITEM's recipe in the crafting window and shows its requirement list")]
         private static void ShowRecipe(string[] words)

@@ -82,10 +82,13 @@ namespace BrasaVo.Host
             }) { IsBackground = true }.Start();
 
             var clock = Stopwatch.StartNew();
+            double last = 0;
             while (true)
             {
                 double frameStart = clock.Elapsed.TotalSeconds;
-                StandIn.Frame(FrameSeconds);
+                // The game's time follows the clock, as the engine's does (a slow frame is a long one, up to 0.1 s).
+                StandIn.Frame((float)Math.Min(Math.Max(frameStart - last, FrameSeconds), 0.1));
+                last = frameStart;
                 if (Application.QuitRequested) return Quit();
                 while (Time.time >= _waitUntil && Input.TryDequeue(out string line))
                 {
@@ -138,6 +141,8 @@ namespace BrasaVo.Host
         {
             Say("Quitting");
             if (ZNet.instance != null && ZNet.instance.IsServer()) ZNet.instance.Save(true);
+            // The session ends before the plug-ins go, as the game's does.
+            if (ZNet.instance != null) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
             StandIn.Quit();
             return 0;
         }

@@ -258,6 +258,7 @@ public partial class ZNet
             MessageHud.Show(reason);
         });
         peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => RPC_ZDOData(peer, pkg));
+        peer.m_rpc.Register<Vector3>("RefPos", (rpc, pos) => peer.m_refPos = pos);
         ZRoutedRpc.instance.AddPeer(peer);
         if (_server) return;
         var info = new ZPackage();
@@ -297,6 +298,7 @@ public partial class ZNet
         man.DestroyedIds.Clear();
         foreach (var peer in m_peers.Where(p => p.IsReady()))
         {
+            if (!_server && Player.m_localPlayer != null) peer.m_rpc.Invoke("RefPos", Player.m_localPlayer.transform.position);
             var pkg = new ZPackage();
             var changed = man.All.Where(z => (_server || z.IsOwner()) && (!peer.Sent.TryGetValue(z.m_uid, out uint r) || r != z.DataRevision)).ToList();
             var gone = destroyed.Where(id => peer.Sent.Remove(id)).ToList();

@@ -112,15 +112,17 @@ namespace UnityEngine
             for (var i = 0; i < t.children.Count; i++)
                 foreach (var g in t.children[i].go.Tree(includeInactive)) yield return g;
         }
+        // A prefab (kept under the game's inactive "_Prefabs" root, as an asset) is searched as if it were active.
+        private bool Searched => activeInHierarchy || transform.root.name == "_Prefabs";
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
+            if (!includeInactive && !Searched) return default;
             foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            if (!includeInactive && !activeInHierarchy) return new T[0];
+            if (!includeInactive && !Searched) return new T[0];
             return Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         }
         public T GetComponentInParent<T>(bool includeInactive = false)

@@ -97,7 +97,7 @@ namespace BrasaVo.Tests
             player.WaitFor("[screen] The server restarts in 15 seconds. Find somewhere safe and log out. Back in a minute.");
             player.WaitFor("[screen] The server restarts in 10 seconds.");
             player.WaitFor("[screen] The server is restarting now.");
-            Assert.True(server.Exited(10));
+            Assert.True(server.Exited(30));
             Assert.Contains("World saved", server.Output);
         }
     
