@@ -27,8 +27,8 @@ public partial class Minimap
 
     public static Minimap instance;
     public MapMode m_mode = MapMode.None;
-    public int m_textureSize = 256;
-    public float m_pixelSize = 64f, m_exploreRadius = 100f, m_minZoom = 0.01f, m_maxZoom = 1f, m_showNamesZoom = 0.5f;
+    public int m_textureSize = 2048;
+    public float m_pixelSize = 12f, m_exploreRadius = 100f, m_minZoom = 0.01f, m_maxZoom = 1f, m_showNamesZoom = 0.5f;
     public float m_pinSizeLarge = 32f, m_pinSizeSmall = 20f;
     public float LargeZoom { get; set; } = 0.1f;
     public float SmallZoom { get; set; } = 0.01f;

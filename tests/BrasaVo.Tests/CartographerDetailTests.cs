@@ -16,7 +16,7 @@ namespace BrasaVo.Tests
         private static readonly string[] Built = { "stand wood_wall -20 -20", "stand stone_floor_2x2 -16 -20", "stand wood_door -12 -20",
             "stand Beech1 -20 -8", "stand Rock_3 -8 -8", "stand FirTree_oldLog -24 -28", "terrain pave -8 -24 2" };
 
-        private static readonly string[] OpenTab = { "brasavo set Cartographer.OpenOnCartographerTab true", "key M", "wait 1", "key KeypadPlus" };
+        private static readonly string[] OpenTab = { "brasavo set Cartographer.OpenOnCartographerTab true", "key M", "wait 1", "key KeypadPlus", "wait 0.1", "key KeypadPlus" };
 
         [Fact]
         public void ServerDrawsWhatIsExploredKeepsItSendsItAndForgetsItWhenNotAllowed()
@@ -54,10 +54,11 @@ namespace BrasaVo.Tests
         {
             using var host = new HostProcess(HostProcess.NewDir(), $"--port {HostProcess.FreePort()}");
             string output = host.Finish(new[] { "brasavo set Cartographer.AlwaysOn true" }.Concat(Built).Concat(OpenTab).Concat(new[] {
-                "wait 3", "tiles", "tile -20 -20 player", "brasavo set Cartographer.DetailedMapStyle Atlas", "wait 1", "tiles" }).ToArray());
+                "wait 3", "tiles", "tile -20 -20 player", "brasavo set Cartographer.DetailedMapStyle Atlas", "wait 1", "tiles", "zoom 0.5", "wait 1", "tiles" }).ToArray());
             Assert.Matches(@"in Game colours; on the map: [1-9]\d* showing \([1-9]\d* faded in\) over [1-9]\d* pieces of sharp map", output);
             Assert.Contains("at (-20, -20): Wood wall", output);
-            Assert.Contains("in Atlas colours; on the map: ", output);
+            Assert.Matches(@"in Atlas colours; on the map: [1-9]\d* showing", output);
+            Assert.Contains("in Atlas colours; on the map: 0 showing", output);
         }
 
         [Fact]

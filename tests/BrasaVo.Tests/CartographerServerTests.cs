@@ -51,7 +51,7 @@ namespace BrasaVo.Tests
             Assert.Contains("mark 2 raspberry RaspberryBush at (40, -40) count 5", seen);
             string kept = server.Finish("marks");
             Assert.Contains("mark 1 portal portal_wood at (10, 10) 'gate' crossed hidden", kept);
-            Assert.Contains("the server keeps 2 marks, 49 pixels explored", kept);
+            Assert.Contains("the server keeps 2 marks, 901 pixels explored", kept);
         }
 
         [Fact]
