@@ -37,10 +37,7 @@ namespace BrasaVo.Host
 
         private static GameObject Piece(ZNetScene scene, string name, params System.Type[] components)
         {
-            GameObject prefab = scene.m_prefabs.Find(p => p.name == name);
-            if (prefab == null) scene.m_prefabs.Add(prefab = ZNetScene.NewPrefab(name));
-            foreach (System.Type t in new[] { typeof(ZNetView), typeof(Piece) }.Concat(components))
-                if (prefab.GetComponent(t) == null) prefab.AddComponent(t);
+            GameObject prefab = Thing(scene, name, new[] { typeof(Piece) }.Concat(components).ToArray());
             prefab.GetComponent<Piece>().m_name = "$" + name;
             return prefab;
         }
@@ -55,8 +52,7 @@ namespace BrasaVo.Host
 
         private static GameObject Item(ObjectDB db, ZNetScene scene, string name, string title, int stack, int maxQuality)
         {
-            GameObject prefab = scene.m_prefabs.Find(p => p.name == name);
-            if (prefab == null) scene.m_prefabs.Add(prefab = ZNetScene.NewPrefab(name, typeof(ZNetView)));
+            GameObject prefab = Thing(scene, name);
             if (!db.m_items.Contains(prefab)) db.m_items.Add(prefab);
             ItemDrop drop = prefab.GetComponent<ItemDrop>() ?? prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = prefab;

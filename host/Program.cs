@@ -26,10 +26,7 @@ namespace BrasaVo.Host
             .ToDictionary(m => m.GetCustomAttribute<LineAttribute>().Word, m => (m, m.GetCustomAttribute<LineAttribute>().Usage), StringComparer.OrdinalIgnoreCase);
         private static float _waitUntil;
 
-        public static void Say(string text)
-        {
-            lock (typeof(Terminal)) { System.Console.Out.WriteLine(text); System.Console.Out.Flush(); }
-        }
+        public static void Say(string text) => Terminal.Print(text);
 
         private static int Main(string[] args)
         {

@@ -97,10 +97,10 @@ public partial class Terminal
     }
 
     /// <summary>What the console shows.</summary>
-    public void AddString(string text)
-    {
-        lock (typeof(Terminal)) { System.Console.Out.WriteLine(text); System.Console.Out.Flush(); }
-    }
+    public void AddString(string text) => Print(text);
+
+    /// <summary>A line on standard output, where the stand-in shows what the game shows.</summary>
+    public static void Print(string text) => System.Console.Out.WriteLine(text);
 
     /// <summary>A line typed into the console.</summary>
     public void TryRunCommand(string line)

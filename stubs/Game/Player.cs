@@ -55,10 +55,7 @@ public partial class MessageHud
 
     private void Awake() => instance = this;
 
-    internal static void Show(string text)
-    {
-        lock (typeof(Terminal)) { System.Console.Out.WriteLine("[screen] " + text); System.Console.Out.Flush(); }
-    }
+    internal static void Show(string text) => Terminal.Print("[screen] " + text);
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool priority = false) => Show(Localization.instance.Localize(text));
 }
