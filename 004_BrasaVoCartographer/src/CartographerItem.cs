@@ -399,7 +399,7 @@ namespace BrasaVo.Cartographer
             return Readable(source, new Rect(0, 0, source.width, source.height));
         }
 
-        private static Texture2D Readable(Texture source, Rect rect)
+        internal static Texture2D Readable(Texture source, Rect rect)
         {
             var temporary = RenderTexture.GetTemporary(source.width, source.height, 0,
                 RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);

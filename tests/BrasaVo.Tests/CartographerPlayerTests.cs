@@ -93,6 +93,8 @@ namespace BrasaVo.Tests
             Assert.Contains("mark [runestone 88]\n    PinNameRoot/PinName 'Lore runestone'", set);
             Assert.Contains("mark [dungeon 108]\n    PinNameRoot/PinName 'TC'", set);
             Assert.Contains("Options/shownames ticked", set);
+            Assert.Matches(@"mark \[runestone_grey 88\][\s\S]*mark \[runestone 88\]", Screen(host, "brasavo set Cartographer.IconsInColour false", "wait 1.2")
+                + Screen(host, "brasavo set Cartographer.IconsInColour true", "wait 1.2"));
 
             string far = Screen(host, "zoom 0.2", "wait 1.2");
             Assert.DoesNotContain("mark [runestone", far);
