@@ -168,6 +168,7 @@ public partial class ZDO
 {
     public ZDOID m_uid;
     public uint DataRevision;
+    internal uint OwnerRevision;
     public bool Persistent;
     public bool Distant;
     private int _prefab;
@@ -182,7 +183,7 @@ public partial class ZDO
     public void SetPrefab(int prefab) { _prefab = prefab; Changed(); }
     public long GetOwner() => _owner;
     public bool HasOwner() => _owner != 0L;
-    public void SetOwner(long owner) { if (_owner == owner) return; _owner = owner; Changed(); }
+    public void SetOwner(long owner) { if (_owner == owner) return; _owner = owner; OwnerRevision++; Changed(); }
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => _position;
     public void SetPosition(Vector3 pos)
@@ -239,7 +240,7 @@ public partial class ZDO
     internal void Serialize(ZPackage pkg)
     {
         pkg.Write(m_uid); pkg.Write(DataRevision); pkg.Write(Persistent); pkg.Write(Distant);
-        pkg.Write(_prefab); pkg.Write(_owner); pkg.Write(_position); pkg.Write(_rotation);
+        pkg.Write(_prefab); pkg.Write(_owner); pkg.Write(OwnerRevision); pkg.Write(_position); pkg.Write(_rotation);
         pkg.Write(Values.Count);
         foreach (var kv in Values)
         {
@@ -252,7 +253,7 @@ public partial class ZDO
     internal void Deserialize(ZPackage pkg)
     {
         DataRevision = pkg.ReadUInt(); Persistent = pkg.ReadBool(); Distant = pkg.ReadBool();
-        _prefab = pkg.ReadInt(); _owner = pkg.ReadLong();
+        _prefab = pkg.ReadInt(); _owner = pkg.ReadLong(); OwnerRevision = pkg.ReadUInt();
         var pos = pkg.ReadVector3();
         if (pos != _position) { ZDOMan.instance?.Moved(this, _position, pos); _position = pos; }
         _rotation = pkg.ReadQuaternion();

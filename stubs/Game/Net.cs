@@ -316,13 +316,14 @@ public partial class ZNet
         var man = ZDOMan.instance;
         for (int i = pkg.ReadInt(); i > 0; i--)
         {
-            // Read once to learn the id and owner; an object this instance owns itself stays as it is here.
+            // Read once to learn the id and owner; an object this instance owns stays as it is here, unless another
+            // instance has claimed it since (the copy names another owner, from a claim no older than this one's).
             int start = pkg.Position;
             var id = pkg.ReadZDOID();
             var probe = new ZDO();
             probe.Deserialize(pkg);
             var local = man.GetZDO(id);
-            if (local != null && local.IsOwner() && probe.GetOwner() == local.GetOwner()) continue;
+            if (local != null && local.IsOwner() && (probe.GetOwner() == local.GetOwner() || probe.OwnerRevision < local.OwnerRevision)) continue;
             pkg.SetPos(start);
             var z = man.Receive(pkg);
             peer.Sent[z.m_uid] = z.DataRevision;
