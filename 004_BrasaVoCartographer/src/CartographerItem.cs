@@ -374,7 +374,10 @@ namespace BrasaVo.Cartographer
             return red;
         }
 
-        private static Sprite Hue(Sprite sprite)
+        private static Sprite Hue(Sprite sprite) => Recoloured(sprite, c => Reddened(c), "_red");
+
+        /// <summary>A copy of a sprite with each pixel's colour changed, named with the suffix.</summary>
+        internal static Sprite Recoloured(Sprite sprite, Func<Color32, Color32> colour, string suffix)
         {
             if (sprite == null || sprite.texture == null)
                 return sprite;
@@ -384,12 +387,12 @@ namespace BrasaVo.Cartographer
             var texture = Readable(sprite.texture, rect);
             var pixels = texture.GetPixels32();
             for (var i = 0; i < pixels.Length; i++)
-                pixels[i] = Reddened(pixels[i]);
+                pixels[i] = colour(pixels[i]);
             texture.SetPixels32(pixels);
             texture.Apply(false, true);
             var icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height),
                 sprite.pivot / rect.size, sprite.pixelsPerUnit);
-            icon.name = sprite.name + "_red";
+            icon.name = sprite.name + suffix;
             return icon;
         }
 
@@ -399,7 +402,7 @@ namespace BrasaVo.Cartographer
             return Readable(source, new Rect(0, 0, source.width, source.height));
         }
 
-        internal static Texture2D Readable(Texture source, Rect rect)
+        private static Texture2D Readable(Texture source, Rect rect)
         {
             var temporary = RenderTexture.GetTemporary(source.width, source.height, 0,
                 RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);

@@ -88,27 +88,15 @@ namespace BrasaVo.Cartographer
                 else if (what == "map") found = Resources.FindObjectsOfTypeAll<Sprite>().FirstOrDefault(s => s != null && s.name == name);
                 if (found != null) break;
             }
-            if (found != null && Plugin.ColourIcons != null && !Plugin.ColourIcons.Value) found = Grey(found);
+            if (found != null && Plugin.ColourIcons != null && !Plugin.ColourIcons.Value) found = CartographerItem.Recoloured(found, Grey, "_grey");
             return Resolved[key] = found;
         }
 
-        /// <summary>A black-and-white copy: each pixel's grey from its brightness, its alpha kept.</summary>
-        private static Sprite Grey(Sprite sprite)
+        /// <summary>A pixel in black and white: its grey from its brightness, its alpha kept.</summary>
+        private static Color32 Grey(Color32 c)
         {
-            if (sprite.texture == null) return sprite;
-            Rect rect = sprite.textureRect;
-            Texture2D texture = CartographerItem.Readable(sprite.texture, rect);
-            Color32[] pixels = texture.GetPixels32();
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                byte grey = (byte)Mathf.RoundToInt(0.299f * pixels[i].r + 0.587f * pixels[i].g + 0.114f * pixels[i].b);
-                pixels[i] = new Color32(grey, grey, grey, pixels[i].a);
-            }
-            texture.SetPixels32(pixels);
-            texture.Apply(false, true);
-            Sprite black = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), sprite.pivot / rect.size, sprite.pixelsPerUnit);
-            black.name = sprite.name + "_grey";
-            return black;
+            byte grey = (byte)Mathf.RoundToInt(0.299f * c.r + 0.587f * c.g + 0.114f * c.b);
+            return new Color32(grey, grey, grey, c.a);
         }
     }
 }
