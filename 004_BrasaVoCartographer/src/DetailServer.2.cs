@@ -171,7 +171,9 @@ namespace BrasaVo.Cartographer
         {
             StopThread();
             // The painting thread is stopped first so nothing painted after the save is lost
-            // silently; the save is written on this thread so it is on disk before Reset.
+            // silently; a background save still writing is waited for, and the save is written on
+            // this thread so it is on disk before Reset.
+            SpinWait.SpinUntil(() => !_saving);
             SaveNow(true);
             Reset();
             _path = null;
@@ -658,9 +660,9 @@ namespace BrasaVo.Cartographer
             {
                 Monitor.PulseAll(Lock);
             }
-            // After two seconds the thread is let go; it still ends once its current tile is
-            // drawn, since _stop stays set.
-            _thread.Join(2000);    // not for ever
+            // Waits for the tile being drawn: a thread let go would keep running once StartThread
+            // clears _stop for the next world.
+            _thread.Join();
             _thread = null;
         }
 

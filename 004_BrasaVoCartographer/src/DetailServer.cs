@@ -194,6 +194,9 @@ namespace BrasaVo.Cartographer
         public static void Unload()
         {
             StopThread();
+            // A background save still writing is waited for, so what changed since it began is
+            // saved here too.
+            SpinWait.SpinUntil(() => !_saving);
             SaveNow(true);
             Reset();
             _path = null;
@@ -657,9 +660,9 @@ namespace BrasaVo.Cartographer
             {
                 Monitor.PulseAll(Lock);
             }
-            // The painter checks _stop only while waiting and between tiles, so the join is
-            // limited to two seconds.
-            _thread.Join(2000);
+            // The painter checks _stop only while waiting and between tiles, so the join waits for
+            // the tile being drawn: a painter let go would keep running beside the next world's.
+            _thread.Join();
             _thread = null;
         }
 

@@ -73,6 +73,7 @@ namespace BrasaVo.Cartographer
                 if (_picture != null)
                 {
                     _picture.Release();
+                    UnityEngine.Object.Destroy(_picture);
                 }
 
                 _picture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGB32)
@@ -85,6 +86,11 @@ namespace BrasaVo.Cartographer
             // again every frame below, so the fog follows the map's current settings.
             if (_material == null || _material.shader != mapImage.material.shader)
             {
+                if (_material != null)
+                {
+                    UnityEngine.Object.Destroy(_material);
+                }
+
                 _material = new Material(mapImage.material)
                 {
                     name = "BrasaVo_GameFog"
@@ -404,6 +410,7 @@ namespace BrasaVo.Cartographer
             if (_picture != null)
             {
                 _picture.Release();
+                UnityEngine.Object.Destroy(_picture);
             }
 
             _picture = null;

@@ -386,8 +386,9 @@ namespace BrasaVo.Cartographer
                 if (data.m_uiElement == null || data.m_uiElement.parent != v.PinRoot) continue;
 
                 // The game still draws the kinds in GameShown, except death pins when our grave
-                // marks cover them.
-                bool show = GameShown.Contains(data.m_type) && (data.m_type != Minimap.PinType.Death || !GravesMarked);
+                // marks cover them, and pins we draw a copy of.
+                bool show = GameShown.Contains(data.m_type) && (data.m_type != Minimap.PinType.Death || !GravesMarked)
+                    && !_gamePlaces.ContainsKey(data.m_pos);
                 if (data.m_uiElement.gameObject.activeSelf != show) data.m_uiElement.gameObject.SetActive(show);
                 if (!show && data.m_NamePinData != null && data.m_NamePinData.PinNameGameObject != null
                     && data.m_NamePinData.PinNameGameObject.activeSelf)
@@ -1127,6 +1128,8 @@ namespace BrasaVo.Cartographer
             foreach (var data in GamePins(map))
             {
                 if (!GameMarked.Contains(data.m_type) || data.m_icon == null) continue;
+                // Death pins are left to our grave marks where those cover them.
+                if (data.m_type == Minimap.PinType.Death && GravesMarked) continue;
                 // Close to a boss mark of ours: drawing both doubles the one place.
                 if (data.m_type == Minimap.PinType.Boss && boss != null
                     && Client.Pins.All.Any(p => p.Kind == "boss" && Utils.DistanceXZ(p.Pos, data.m_pos) <= Mathf.Max(boss.Fold, 10f))) continue;
@@ -1148,7 +1151,8 @@ namespace BrasaVo.Cartographer
 
         private static void RefreshGameMarks(View v)
         {
-            foreach (var key in v.Game.Keys.Where(k => !_gamePlaces.ContainsKey(k)).ToList())
+            // A place gone, or drawn with another sprite now, loses its marker; a new one is made.
+            foreach (var key in v.Game.Keys.Where(k => !_gamePlaces.TryGetValue(k, out var s) || s != v.Game[k].Image.sprite).ToList())
             {
                 UnityEngine.Object.Destroy(v.Game[key].Rect.gameObject);
                 v.Game.Remove(key);

@@ -452,8 +452,9 @@ namespace BrasaVo.Cartographer
                 {
                     continue;
                 }
-                // Kept types stay shown, except death pins while our grave marks replace them.
-                bool want = GameShown.Contains(pin.m_type) && !(pin.m_type == Minimap.PinType.Death && GravesMarked);
+                // Kept types stay shown, except death pins while our grave marks replace them, and
+                // pins our marks copy.
+                bool want = GameShown.Contains(pin.m_type) && !(pin.m_type == Minimap.PinType.Death && GravesMarked) && !_gamePlaces.ContainsKey(pin.m_pos);
                 if (pin.m_uiElement.gameObject.activeSelf != want)
                 {
                     pin.m_uiElement.gameObject.SetActive(want);
@@ -1379,7 +1380,8 @@ namespace BrasaVo.Cartographer
             // fold distance (at least 10 m) on the ground plane.
             foreach (Minimap.PinData pin in GamePins.Invoke(map))
             {
-                if (!GameMarked.Contains(pin.m_type) || pin.m_icon == null)
+                // Death pins are left to our grave marks while those replace them.
+                if (!GameMarked.Contains(pin.m_type) || pin.m_icon == null || pin.m_type == Minimap.PinType.Death && GravesMarked)
                 {
                     continue;
                 }
@@ -1428,12 +1430,12 @@ namespace BrasaVo.Cartographer
             }
         }
 
-        /// <summary>The game's places as marks (rebuilt only when one appears or goes)</summary>
+        /// <summary>The game's places as marks (rebuilt only when one appears, goes or changes its sprite)</summary>
         private static void RefreshGameMarks(View v)
         {
-            // Only places that went away are removed and only new ones added. An existing place
-            // keeps its mark.
-            foreach (Vector3 gone in v.Game.Keys.Where(k => !_gamePlaces.ContainsKey(k)).ToList())
+            // Only places that went away or whose sprite changed are removed, and only those and
+            // new ones added. An existing place keeps its mark.
+            foreach (Vector3 gone in v.Game.Keys.Where(k => !_gamePlaces.TryGetValue(k, out Sprite now) || now != v.Game[k].Image.sprite).ToList())
             {
                 UnityEngine.Object.Destroy(v.Game[gone].Rect.gameObject);
                 v.Game.Remove(gone);

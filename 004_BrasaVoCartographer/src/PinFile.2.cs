@@ -117,9 +117,10 @@ namespace BrasaVo.Cartographer
             List<ZDOID> wisps)
         {
             // The outputs are reset before the existence check, so a missing file still hands back
-            // empty pins and wisps and a next id of 1.
+            // empty pins, explored area and wisps and a next id of 1.
             nextId = 1;
             pins.Clear();
+            explored.Reset(0);
             wisps.Clear();
             if (!File.Exists(path)) return false;
 
@@ -162,6 +163,7 @@ namespace BrasaVo.Cartographer
         {
             nextId = 1;
             pins.Clear();
+            explored.Reset(0);
             wisps.Clear();
 
             int version = lines.Count > 0 ? VersionOf(lines[0]) : 0;

@@ -149,6 +149,7 @@ namespace BrasaVo.Cartographer {
             // data.
             nextId = 1;
             pins.Clear();
+            explored.Reset(0);
             wisps.Clear();
             if (!File.Exists(path)) return false;
             var lines = File.ReadAllLines(path, Encoding.UTF8).ToList();
@@ -189,6 +190,7 @@ namespace BrasaVo.Cartographer {
             Explored explored, List<ZDOID> wisps) {
             nextId = 1;
             pins.Clear();
+            explored.Reset(0);
             wisps.Clear();
             var written = lines.Count > 0 ? VersionOf(lines[0]) : 0;
             // Thrown before any output is filled.

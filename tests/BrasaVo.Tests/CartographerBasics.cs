@@ -178,6 +178,7 @@ namespace BrasaVo.Tests
             File.WriteAllLines(path, new[] { "BrasaVo.Cartographer 2", "next\t3", "pin\t1\tcopper\trock4_copper\t4\t5\t6\t0\t0\tvein\t1\t0\t5" });
             PinFile.Load(path, read, out next, back, wisps);
             Assert.True(File.Exists(path + ".v2.bak"));
+            Assert.Equal(0, back.Size);
             Assert.Equal(("vein", true, 5, false), (read.ById[1].Label, read.ById[1].Crossed, read.ById[1].Count, read.ById[1].MinedOut));
 
             File.WriteAllLines(path, new[] { "BrasaVo.Cartographer 6", "next\t3" });

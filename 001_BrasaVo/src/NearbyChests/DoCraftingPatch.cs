@@ -136,8 +136,8 @@ namespace BrasaVo.NearbyChests
             int qualityLevel, int multiplier)
         {
             Inventory carried = player.GetInventory();
-            // With one-ingredient recipes, any single requirement that can be met is enough, so
-            // the first one met decides.
+            // With one-ingredient recipes, any single requirement that can be met is enough: one
+            // already carried settles it, else the first the chests can cover is fetched.
             bool single = recipe.m_requireOnlyOneIngredient;
             bool any = false;
 
@@ -207,16 +207,17 @@ namespace BrasaVo.NearbyChests
                     continue;
                 }
 
-                // Fetches only the shortfall; carrying 3 of 10 plans a withdrawal of 7.
-                Plan.Add(new Withdrawal { Name = name, Quality = bestQuality, Amount = wanted - bestCarried });
-                if (single)
+                // Fetches only the shortfall; carrying 3 of 10 plans a withdrawal of 7. A
+                // one-ingredient recipe plans only the first, in case a later one is carried.
+                if (!single || Plan.Count == 0)
                 {
-                    return Outcome.Fetch;
+                    Plan.Add(new Withdrawal { Name = name, Quality = bestQuality, Amount = wanted - bestCarried });
                 }
             }
 
-            // One-ingredient recipes reach this point only when no requirement could be met.
-            if (single && any)
+            // One-ingredient recipes reach this point with no requirement carried: the planned
+            // one is fetched, and without one none could be met.
+            if (single && any && Plan.Count == 0)
             {
                 return Outcome.Short;
             }

@@ -26,8 +26,8 @@ namespace BrasaVo.Core
         public static ManualLogSource Log { get; private set; }
 
         /// <summary>
-        /// Raised once per session, on the first Update where ZNet exists, with the role already
-        /// decided; a handler that throws is logged and does not stop the rest of Update.
+        /// Raised once per session, on the first Update where the game is running, with the role
+        /// already decided; a handler that throws is logged and does not stop the rest of Update.
         /// </summary>
         public static event Action<Role> Ready;
         private static bool _readyRaised;
@@ -146,8 +146,10 @@ namespace BrasaVo.Core
             }
 
             // Role depends on IsServer()/IsDedicated(), which are not settled on the first Update of a session,
-            // so it's assigned here rather than in Awake and re-checked until the game is actually running.
-            if (Role == Role.Unknown)
+            // so it's assigned here rather than in Awake and re-checked until the game is actually running:
+            // on a dedicated server, or once the local player is in the world.
+            bool running = net.IsDedicated() || Player.m_localPlayer != null;
+            if (Role == Role.Unknown || !running)
                 Role = net.IsDedicated() ? Role.DedicatedServer : net.IsServer() ? Role.Host : Role.Client;
 
             // Both registration calls return at once after their first success, so calling them
@@ -155,7 +157,7 @@ namespace BrasaVo.Core
             ConfigSync.Register();
             ConsoleCommands.RegisterIfNeeded();
 
-            if (!_readyRaised)
+            if (!_readyRaised && running)
             {
                 _readyRaised = true;
                 try { Ready?.Invoke(Role); }

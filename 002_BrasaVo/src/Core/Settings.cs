@@ -89,8 +89,10 @@ namespace BrasaVo.Core
         {
             if (!TryParse(text, out T value, out error)) return false;
             IsRemote = false;
+            // A new value raises Changed through the entry's own handler; an unchanged one, here.
+            T before = _entry.Value;
             _entry.Value = value;
-            Raise();
+            if (EqualityComparer<T>.Default.Equals(before, _entry.Value)) Raise();
             error = null;
             return true;
         }

@@ -195,8 +195,8 @@ namespace BrasaVo.AccessibilityShield
 
             rim.Tone(Bubble.RimInner, Bubble.RimBlue, Bubble.RimNightInner, Bubble.RimNightBlue);
             rim.Through(Bubble.RimFilter, 1f, 0.5f, true);
-            // Scaled so the rim is 2.222 across relative to the measured size of its parent's
-            // mesh.
+            // Scaled so the rim is 2.222 across in the world, whatever its parents' scale: its own
+            // mesh, 2 across, is measured at its world scale.
             go.transform.localScale *= 2.222f / Bubble.Across(mf);
             return rim;
         }
