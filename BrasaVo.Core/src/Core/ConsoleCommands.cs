@@ -31,7 +31,7 @@ namespace BrasaVo.Core
             new Terminal.ConsoleCommand(
                 "brasavo",
                 "BrasaVo mods: list settings, or 'get <setting>' / 'set <setting> <value>'",
-                _ => Run(_),
+                args => Run(args),
                 false, false, false, false, true, false,
                 () => Options());
 

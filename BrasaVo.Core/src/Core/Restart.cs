@@ -100,7 +100,7 @@ namespace BrasaVo.Core
         {
             // A message to everyone.
             CorePlugin.Log.LogInfo("Restart: told everyone: " + text);
-            ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "ShowMessage", new object[] { 2, text });
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", new object[] { (int)MessageHud.MessageType.Center, text });
         }
     }
 }
