@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace BrasaVo.Host
 {
-    // What a player does at crafting stations and chests (001 Nearby Chests, 003 Forge of Potential).
+    // What a player does at crafting stations and chests (Nearby Chests, Forge of Potential).
     internal static partial class Lines
     {
         [Content]

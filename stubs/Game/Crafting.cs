@@ -1,5 +1,5 @@
 // Stand-in for the game's crafting: items and inventories, crafting stations and recipes, the crafting window
-// (InventoryGui), containers, pieces and guard stones (the parts 001 Nearby Chests and 003 Forge of Potential act on it).
+// (InventoryGui), containers, pieces and guard stones (the parts Nearby Chests and Forge of Potential act on it).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

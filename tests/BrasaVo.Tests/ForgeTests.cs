@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BrasaVo.Tests
 {
-    /// <summary>Forge of Potential (003): its modes in the host, then the chance rule and the withdrawn patch.</summary>
+    /// <summary>Forge of Potential: its modes in the host, then the chance rule and the withdrawn patch.</summary>
     public class ForgeTests
     {
         // Seeds for the upgrade roll (the first Random.value): 1 gives 0.25, 2 gives 0.77, 9 gives 0.43.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BrasaVo.Tests
 {
-    /// <summary>Nearby Chests (001): its jobs in the host, then the rules they rest on.</summary>
+    /// <summary>Nearby Chests: its jobs in the host, then the rules they rest on.</summary>
     public class NearbyChestsTests
     {
         [Fact]

@@ -7,7 +7,7 @@ namespace BrasaVo.NearbyChests
     /// <summary>
     /// The version here has to match PluginVersion and ModVersion.Value.
     /// </summary>
-    [BepInPlugin(PluginGuid, PluginName, "1.0.10")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("com.brasavo.core", BepInDependency.DependencyFlags.HardDependency)]
     public class NearbyChestsPlugin : BaseUnityPlugin
     {

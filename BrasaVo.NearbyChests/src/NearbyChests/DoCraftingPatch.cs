@@ -160,12 +160,11 @@ namespace BrasaVo.NearbyChests
                 string name = item.m_shared.m_name;
 
                 // Quality 0 is scanned only for one-ingredient recipes; the others start at 1.
-                bool baseline = !single;
                 bool enough = false;
                 int bestQuality = -1;
                 int bestTotal = -1;
                 int bestCarried = 0;
-                for (int quality = baseline ? 1 : 0; quality <= item.m_shared.m_maxQuality; quality++)
+                for (int quality = single ? 0 : 1; quality <= item.m_shared.m_maxQuality; quality++)
                 {
                     int inHands = carried.CountItems(name, quality, true);
                     if (inHands >= wanted)

@@ -207,10 +207,10 @@ namespace BrasaVo.NearbyChests
 
         private static GameObject FromLoadedObjects()
         {
-            StationExtension[] nearby = Resources.FindObjectsOfTypeAll<StationExtension>();
-            for (int i = 0; i < nearby.Length; i++)
+            StationExtension[] loaded = Resources.FindObjectsOfTypeAll<StationExtension>();
+            for (int i = 0; i < loaded.Length; i++)
             {
-                StationExtension extension = nearby[i];
+                StationExtension extension = loaded[i];
                 if (extension != null && extension.m_connectionPrefab != null)
                 {
                     return extension.m_connectionPrefab;
