@@ -646,7 +646,7 @@ namespace BrasaVo.AccessibilityShield
             // The far end is only 15-35% of the way toward a second random point, so bolts stay
             // short on the wall.
             Vector3 to = Vector3.Slerp(from, Random.onUnitSphere * Bubble.Radius,
-                Random.Range(Bubble.NearLeast, 0.35f));
+                Random.Range(0.15f, 0.35f));
             Vector3[] path = new Vector3[Points];
             for (int i = 0; i < Points; i++)
             {
@@ -666,7 +666,7 @@ namespace BrasaVo.AccessibilityShield
             line.enabled = true;
             // Counted, so a test can tell an arc went up even if it's gone before it looks.
             ArcsDrawn++;
-            float life = Random.Range(0.07f, Bubble.RimlessGloss);
+            float life = Random.Range(0.07f, 0.25f);
             _until[slot] = now + life;
             if (_glow != null)
             {

@@ -36,7 +36,7 @@ namespace BrasaVo.AccessibilityShield
         internal void FillFilterForTest(Color32? colour) { _fillForTest = colour; _eye = new Vector3(float.NaN, 0f, 0f); }
         internal bool FogBlindForTest { get { return _fogBlind; } set { _fogBlind = value; _eye = new Vector3(float.NaN, 0f, 0f); } }
         internal float Least { get; private set; }
-        private float _fresnel = 2.35f;
+        private float _fresnel = Bubble.RimFresnel;
         internal float Fresnel
         {
             get { return _fresnel; }
@@ -55,23 +55,23 @@ namespace BrasaVo.AccessibilityShield
         private float _edge = 1f;
         // Where the ridge starts now.
         internal float StartsAt { get { return _from; } }
-        private float _from = 0.8f;
+        private float _from = Bubble.RimFrom;
         private float _fog = -1f;
         // The outermost ring's alpha.
         internal float EdgeAlpha { get { return _ringColour[Rings - 1].a / 255f; } }
         private Vector2 _clip = new Vector2(0.3f, 1000f);
 
-        internal float Power { get; private set; } = 0.6f;
-        internal float Most { get; private set; } = 0.56f;
-        internal float From { get; private set; } = 0.8f;
-        internal float NearClearAt { get; private set; } = 2.4f;
-        internal float NearGoneAt { get; private set; } = 1.25f;
+        internal float Power { get; private set; } = Bubble.RimPower;
+        internal float Most { get; private set; } = Bubble.RimMost;
+        internal float From { get; private set; } = Bubble.RimFrom;
+        internal float NearClearAt { get; private set; } = Bubble.NearClear;
+        internal float NearGoneAt { get; private set; } = Bubble.NearGone;
         internal float NearLeastAt { get { return _nearLeast; } set { _nearLeast = value; _eye = new Vector3(float.NaN, 0f, 0f); } }
-        private float _nearLeast = 0.15f;
+        private float _nearLeast = Bubble.NearLeast;
         internal float NearFromAt { get { return _nearFrom; } set { _nearFrom = value; _eye = new Vector3(float.NaN, 0f, 0f); } }
-        private float _nearFrom = 0.85f;
+        private float _nearFrom = Bubble.NearFrom;
         internal float NearFilterLeastAt { get { return _nearFilterLeast; } set { _nearFilterLeast = value; _eye = new Vector3(float.NaN, 0f, 0f); } }
-        private float _nearFilterLeast = 0.43f;
+        private float _nearFilterLeast = Bubble.NearFilterLeast;
 
         internal const float FilterScale = 3f;
 
@@ -136,7 +136,7 @@ namespace BrasaVo.AccessibilityShield
                         _filter = new Material(s) { mainTexture = Texture2D.whiteTexture, name = "BrasaVo_shield_filter" };
                         // Three times over a vertex grey of 85 gives about one, so an untinted
                         // point leaves the frame as it was.
-                        Color hot = new Color(3f, 3f, 3f, 1f);
+                        Color hot = new Color(FilterScale, FilterScale, FilterScale, 1f);
                         _filter.SetColor("_Color", Linear ? hot.gamma : hot);
                         // Multiplies the frame by the vertex colour without adding to it.
                         _filter.SetFloat("_SrcBlend", (float)BlendMode.DstColor);
@@ -194,7 +194,7 @@ namespace BrasaVo.AccessibilityShield
             }
 
             rim.Tone(Bubble.RimInner, Bubble.RimBlue, Bubble.RimNightInner, Bubble.RimNightBlue);
-            rim.Through(Bubble.RimFilter, 1f, 0.5f, true);
+            rim.Through(Bubble.RimFilter, Bubble.RimFilterMost, Bubble.RimFilterPower, Bubble.RimFilterAbsorbs);
             // Scaled so the rim is 2.222 across in the world, whatever its parents' scale: its own
             // mesh, 2 across, is measured at its world scale.
             go.transform.localScale *= 2.222f / Bubble.Across(mf);
@@ -256,10 +256,10 @@ namespace BrasaVo.AccessibilityShield
         private Color _dayFrom, _dayTo, _nightFrom, _nightTo;
 
         // A smoothstep from 'from' to 1, raised to the given power.
-        private static float Rise(float rho, float from, float power)
+        private static float Rise(float along, float from, float power)
         {
             // The divisor is floored so a start at 1 cannot divide by zero.
-            float t = Mathf.Clamp01((rho - from) / Mathf.Max(1e-4f, 1f - from));
+            float t = Mathf.Clamp01((along - from) / Mathf.Max(1e-4f, 1f - from));
             t = t * t * (3f - 2f * t);
             return power != 1f ? Mathf.Pow(t, power) : t;
         }
@@ -370,7 +370,7 @@ namespace BrasaVo.AccessibilityShield
             float density = RenderSettings.fogDensity, fogStart = RenderSettings.fogStartDistance, fogEnd = RenderSettings.fogEndDistance;
             FogMode mode = RenderSettings.fogMode;
             // Hoisted out of the loop: the fog distance per point is then dot products only.
-            float near = _clip.y / Mathf.Max(1e-3f, _clip.y - _clip.x), dotP = Vector3.Dot(p, forward), dotN = Vector3.Dot(n, forward), dotO = Vector3.Dot(o, forward), onto = Vector3.Dot(eye, forward);
+            float depthScale = _clip.y / Mathf.Max(1e-3f, _clip.y - _clip.x), dotP = Vector3.Dot(p, forward), dotN = Vector3.Dot(n, forward), dotO = Vector3.Dot(o, forward), onto = Vector3.Dot(eye, forward);
 
             int index = 0;
             for (int i = 0; i < Rings; i++)
@@ -394,7 +394,7 @@ namespace BrasaVo.AccessibilityShield
                             // Eye-space depth of each point is a dot product with the forward
                             // axis, less the near plane, scaled by far/(far - near); the floor of
                             // 1e-3 on fc keeps the later division by fc finite in thick fog.
-                            if (fog != 0f) { float rEye = Mathf.Max(0f, (dotP * co + dotN * u + dotO * v - onto) * lossy - _clip.x) * near; switch (mode) { case FogMode.ExponentialSquared: fc = Mathf.Exp(-(density * rEye) * (density * rEye)); break; case FogMode.Exponential: fc = Mathf.Exp(-density * rEye); break; default: fc = Mathf.Clamp01((fogEnd - rEye) / Mathf.Max(1e-3f, fogEnd - fogStart)); break; } fc = Mathf.Max(fc, 1e-3f); }
+                            if (fog != 0f) { float rEye = Mathf.Max(0f, (dotP * co + dotN * u + dotO * v - onto) * lossy - _clip.x) * depthScale; switch (mode) { case FogMode.ExponentialSquared: fc = Mathf.Exp(-(density * rEye) * (density * rEye)); break; case FogMode.Exponential: fc = Mathf.Exp(-density * rEye); break; default: fc = Mathf.Clamp01((fogEnd - rEye) / Mathf.Max(1e-3f, fogEnd - fogStart)); break; } fc = Mathf.Max(fc, 1e-3f); }
                             float energyHaze = 1f - fc;
                             // 85 is the neutral grey the filter material's triple colour lifts
                             // back to about one, so a fog factor of 0.5 doubles the stored value

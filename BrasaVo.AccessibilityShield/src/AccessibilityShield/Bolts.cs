@@ -62,7 +62,7 @@ namespace BrasaVo.AccessibilityShield
             if (span.sqrMagnitude < 0.01f) return;
 
             // start at the bubble's skin, otherwise the bolt passes through it
-            Vector3 start = from + span.normalized * Mathf.Min(1.1f, span.magnitude * 0.5f);
+            Vector3 start = from + span.normalized * Mathf.Min(Bubble.Radius, span.magnitude * 0.5f);
 
             // Each bolt is its own GameObject that destroys itself after Life, so nothing needs
             // tracking here.
