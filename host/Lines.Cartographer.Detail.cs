@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace BrasaVo.Host
 {
-    // What the Cartographer's detailed map and no-spawn areas (004) are drawn from: things standing on the ground,
+    // What the Cartographer's detailed map and no-spawn areas are drawn from: things standing on the ground,
     // the ground dug, paved or tilled, fires burning down; and what the server keeps and the player holds of them.
     internal static partial class Lines
     {
@@ -202,9 +202,9 @@ namespace BrasaVo.Host
             Name("door", DetailBaker.DoorFill, DetailBaker.GateFill, DetailBaker.DoorLine);
             Name("trunk", DetailBaker.LogFill, DetailBaker.LogLine);
             var made = DetailBaker.MadeColours;
-            Name("dug", made.Wall);
-            Name("tilled", made.Floor, made.Roof);
-            Name("paved", made.Stone, made.Shade, made.Light);
+            Name("dug", made.Earth);
+            Name("tilled", made.Soil, made.Furrow);
+            Name("paved", made.Cobble, made.Mortar, made.CobbleLine);
             foreach (Heightmap.Biome biome in System.Enum.GetValues(typeof(Heightmap.Biome)))
             {
                 var (fill, line) = DetailBaker.RockColours("Rock_3", biome);

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace BrasaVo.Host
 {
-    // What a player does with the Cartographer (004): catching a red wisp, using the relic, the weather and the night
+    // What a player does with the Cartographer: catching a red wisp, using the relic, the weather and the night
     // round them, and the map: opening it, pointing, clicking, typing; `screen` prints what the screen shows.
     internal static partial class Lines
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace BrasaVo.Host
 {
-    // What the Cartographer's server (004) marks on its own: portals, boats, graves, homes, ore, lore runestones; and,
+    // What the Cartographer's server marks on its own: portals, boats, graves, homes, ore, lore runestones; and,
     // for as long as the player side does not run here, what a player's Cartographer reports, through its own classes.
     internal static partial class Lines
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game: what the Cartographer's detailed map and no-spawn areas (004) read of a fire. A fire
+// Stand-in for the game: what the Cartographer's detailed map and no-spawn areas read of a fire. A fire
 // is built burning: its object starts with m_startFuel (the fuel it burns is ZDOVars.s_fuel).
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game: what the Cartographer's player side (004) acts on besides Cartographer.cs: items copied
+// Stand-in for the game: what the Cartographer's player side acts on besides Cartographer.cs: items copied
 // whole with their prefab, picking a pickable, the demister's ball that clears the mist, and the locations the
 // zones round the local player bring into the world.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the game: what the Cartographer's server side (004) reads of the world's objects. A container (a
+// Stand-in for the game: what the Cartographer's server side reads of the world's objects. A container (a
 // grave's too) keeps its items in its object, under ZDOVars.s_items, as the server reads them back.
 public partial class Container
 {

@@ -1,4 +1,4 @@
-// Stand-in for the game's world as the Cartographer (004) reads it: a small synthetic terrain (biomes, heights,
+// Stand-in for the game's world as the Cartographer reads it: a small synthetic terrain (biomes, heights,
 // forest), the placed locations, time of day and weather, terrain edits, portals, the vegvisir's find, and helpers.
 using System.Collections.Generic;
 using System.IO;

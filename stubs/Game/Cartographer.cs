@@ -1,5 +1,5 @@
 // Stand-in for the game: the map with its pins, the hud's status icons, status effects, the object database, text
-// input, input buttons, the inventory grid and the world's marker components that the Cartographer (004) reads.
+// input, input buttons, the inventory grid and the world's marker components that the Cartographer reads.
 // UI is plain objects (no drawing); the map's picture is a uvRect over a square world of m_textureSize × m_pixelSize.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -120,7 +120,7 @@ namespace BrasaVo.Tests
             Assert.Contains(At(26f, 6f), new Color32[] { fill, TilePainter.ShadeOfRock(fill), TilePainter.LightOfRock(fill) });
             Color crown = At(20f, 20f), beech = DetailBaker.TreeLook("Beech1").Fill;
             Assert.True(Mathf.Abs(crown.r - beech.r) + Mathf.Abs(crown.g - beech.g) + Mathf.Abs(crown.b - beech.b) < 0.1f);
-            Assert.Contains(At(26f, 26f), new Color32[] { DetailBaker.MadeColours.Stone, DetailBaker.MadeColours.Shade });
+            Assert.Contains(At(26f, 26f), new Color32[] { DetailBaker.MadeColours.Cobble, DetailBaker.MadeColours.Mortar });
             Assert.Equal(0, At(14f, 14f).a);
         }
 

@@ -134,9 +134,8 @@ internal static class GameColours
 
         var bestThing = float.MaxValue;
         var foundThing = found;
-        foreach (var pair in _things)
+        foreach (var s in _things)
         {
-            var s = pair;
             var (dr, dg, db) = (c.r - s.Item1.r, c.g - s.Item1.g, c.b - s.Item1.b);
             var d = dr * dr + dg * dg + db * db;
             if (d >= bestThing) continue;
@@ -160,11 +159,11 @@ internal static class GameColours
         foreach (WearNTear.MaterialType material in Enum.GetValues(typeof(WearNTear.MaterialType)))
         {
             var palette = TilePainter.Palette.Of(material);
-            var (wwMedium, wwDark, wwLight, first) = Material(material);
-            AddPairs(exact, palette.Roof, wwLight, palette.Line);
-            AddPairs(exact, palette.Floor, first);
+            var (medium, dark, light, floor) = Material(material);
+            AddPairs(exact, palette.Roof, light, palette.Line);
+            AddPairs(exact, palette.Floor, floor);
             // The wall tone sits 45% of the way from the medium tone to the dark one.
-            AddPairs(exact, palette.Wall, Color.Lerp(wwMedium, wwDark, 0.45f));
+            AddPairs(exact, palette.Wall, Color.Lerp(medium, dark, 0.45f));
         }
         // doors, gates and logs
         AddPairs(exact, DetailBaker.DoorFill, Rgb8(181, 133, 70), DetailBaker.DoorLine);
@@ -173,26 +172,26 @@ internal static class GameColours
 
         // made stone
         var made = DetailBaker.MadeColours;
-        AddPairs(exact, made.Wall, Rgb8(128, 102, 78));
-        AddPairs(exact, made.Floor, Rgb8(98, 73, 53));
-        AddPairs(exact, made.Roof, Rgb8(138, 108, 74));
-        AddPairs(exact, made.Stone, Rgb8(151, 146, 133), made.Shade, made.Light);
+        AddPairs(exact, made.Earth, Rgb8(128, 102, 78));
+        AddPairs(exact, made.Soil, Rgb8(98, 73, 53));
+        AddPairs(exact, made.Furrow, Rgb8(138, 108, 74));
+        AddPairs(exact, made.Cobble, Rgb8(151, 146, 133), made.Mortar, made.CobbleLine);
 
-        // rocks, with their shade, light and game colours alongside
-        var gnBeadsGouache = Rgb8(131, 129, 121);
-        var gnBeadsNone = Rgb8(133, 137, 139);
-        foreach (var (gouache, game, ashlandsFloor, isStone) in RockSets())
+        // rocks, with their shade, light and line colours alongside
+        var rockBead = Rgb8(131, 129, 121);
+        var stoneBead = Rgb8(133, 137, 139);
+        foreach (var (fill, line, ashlandsFloor, isStone) in RockSets())
         {
-            var lum = Lum(gouache);
+            var lum = Lum(fill);
             // Ashlands-floor beads take 60% of the step from the bead tone toward a half-greyed
             // copy of the rock. Stone biomes use the other bead tone.
             var beadFill = ashlandsFloor
-                ? Color.Lerp(gnBeadsGouache, Color.Lerp(new Color(lum, lum, lum), gouache, 0.5f), 0.6f)
+                ? Color.Lerp(rockBead, Color.Lerp(new Color(lum, lum, lum), fill, 0.5f), 0.6f)
                 : isStone
-                    ? gnBeadsNone
-                    : gnBeadsGouache;
-            AddPairs(exact, gouache, beadFill,
-                TilePainter.ShadeOfRock(gouache), TilePainter.LightOfRock(gouache), game, Color.Lerp(game, gouache, 0.5f));
+                    ? stoneBead
+                    : rockBead;
+            AddPairs(exact, fill, beadFill,
+                TilePainter.ShadeOfRock(fill), TilePainter.LightOfRock(fill), line, Color.Lerp(line, fill, 0.5f));
         }
 
         // and every tree
@@ -226,7 +225,7 @@ internal static class GameColours
     }
 
     /// <summary>A material's medium and dark wall tones, its roof tone and its floor tone.</summary>
-    private static (Color medium, Color dark, Color light, Color first) Material(WearNTear.MaterialType material)
+    private static (Color medium, Color dark, Color light, Color floor) Material(WearNTear.MaterialType material)
     {
         switch (material)
         {
@@ -286,7 +285,7 @@ internal static class GameColours
         return (Rgb8(48, 62, 44), Rgb8(80, 98, 66), Rgb8(101, 116, 72));
     }
 
-    private static IEnumerable<(Color gouache, Color game, bool ashlandsFloor, bool isStone)> RockSets()
+    private static IEnumerable<(Color fill, Color line, bool ashlandsFloor, bool isStone)> RockSets()
     {
         // named rocks, looked up by name
         foreach (var name in new[] { "giant_ribs", "giant_sword", "giant_helmet", "YggdrasilRoot", "MineRock_Obsidian",
@@ -294,15 +293,15 @@ internal static class GameColours
         {
             // Named rocks are all looked up under Meadows and all flagged ashlandsFloor, whatever
             // their name.
-            var (g, gm) = DetailBaker.RockColours(name, Heightmap.Biome.Meadows);
-            yield return (g, gm, true, false);
+            var (fill, line) = DetailBaker.RockColours(name, Heightmap.Biome.Meadows);
+            yield return (fill, line, true, false);
         }
         // and each biome's plain rock
         foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
         {
-            var (g, gm) = DetailBaker.RockColours("", biome);
+            var (fill, line) = DetailBaker.RockColours("", biome);
             // Only Mountain and DeepNorth count as stone for the bead choice.
-            yield return (g, gm, false, biome is Heightmap.Biome.Mountain or Heightmap.Biome.DeepNorth);
+            yield return (fill, line, false, biome is Heightmap.Biome.Mountain or Heightmap.Biome.DeepNorth);
         }
     }
 

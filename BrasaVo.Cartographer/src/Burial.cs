@@ -120,20 +120,20 @@ namespace BrasaVo.Cartographer
             bool[] left = new bool[areas];
             // Any area with no entry in the record is treated as still present.
             for (int i = 0; i < areas; i++) left[i] = true;
-            string decoded = zdo.GetString(ZDOVars.s_health, "");
-            if (!string.IsNullOrEmpty(decoded))
+            string encoded = zdo.GetString(ZDOVars.s_health, "");
+            if (!string.IsNullOrEmpty(encoded))
             {
                 try
                 {
-                    ZPackage package = new ZPackage(Convert.FromBase64String(decoded));
+                    ZPackage package = new ZPackage(Convert.FromBase64String(encoded));
                     // The record is a count followed by one float per piece. A piece is still
                     // there while its value is above zero. Entries beyond the known areas are read
                     // so the package stays aligned, then ignored.
                     int entries = package.ReadInt();
                     for (int i = 0; i < entries; i++)
                     {
-                        float dots = package.ReadSingle();
-                        if (i < areas) left[i] = dots > 0f;
+                        float health = package.ReadSingle();
+                        if (i < areas) left[i] = health > 0f;
                     }
                 }
                 catch (Exception e)
@@ -200,10 +200,10 @@ namespace BrasaVo.Cartographer
             for (int i = t0; i + 2 < t1; i += 3)
             {
                 Vector3 p = w[t[i]], q = w[t[i + 1]], r = w[t[i + 2]];
-                float g = Mathf.Min(p.x, Mathf.Min(q.x, r.x));
-                float o = Mathf.Max(p.x, Mathf.Max(q.x, r.x));
-                float m = Mathf.Min(p.z, Mathf.Min(q.z, r.z));
-                float n = Mathf.Max(p.z, Mathf.Max(q.z, r.z));
+                float x0 = Mathf.Min(p.x, Mathf.Min(q.x, r.x));
+                float x1 = Mathf.Max(p.x, Mathf.Max(q.x, r.x));
+                float z0 = Mathf.Min(p.z, Mathf.Min(q.z, r.z));
+                float z1 = Mathf.Max(p.z, Mathf.Max(q.z, r.z));
 
                 // If the limit is infinite, as in Highest, only the best height so far can prune.
                 // Otherwise anything at or below the limit is of no use, so the larger of the two
@@ -212,16 +212,16 @@ namespace BrasaVo.Cartographer
                 // This is an upper bound. It takes the triangle's top corner minus the lowest
                 // ground under its box. If even that cannot beat the bar, no point inside the
                 // triangle can either.
-                if (Mathf.Max(p.y, Mathf.Max(q.y, r.y)) - grid.Lowest(g, o, m, n) <= margin) continue;
+                if (Mathf.Max(p.y, Mathf.Max(q.y, r.y)) - grid.Lowest(x0, x1, z0, z1) <= margin) continue;
                 float d = (q.x - p.x) * (r.z - p.z) - (r.x - p.x) * (q.z - p.z);
                 if (Mathf.Abs(d) > 1e-6f)
                 {
                     // Samples the plane of the triangle at each whole grid point inside its box. a
                     // and b are barycentric weights, and the small tolerances keep points lying on
                     // an edge.
-                    for (int z = Mathf.CeilToInt(m); z <= Mathf.FloorToInt(n); z++)
+                    for (int z = Mathf.CeilToInt(z0); z <= Mathf.FloorToInt(z1); z++)
                     {
-                        for (int x = Mathf.CeilToInt(g); x <= Mathf.FloorToInt(o); x++)
+                        for (int x = Mathf.CeilToInt(x0); x <= Mathf.FloorToInt(x1); x++)
                         {
                             float a = ((x - p.x) * (r.z - p.z) - (r.x - p.x) * (z - p.z)) / d;
                             float b = ((q.x - p.x) * (z - p.z) - (x - p.x) * (q.z - p.z)) / d;

@@ -81,7 +81,7 @@ namespace BrasaVo.Cartographer
         private static int Mod(int a, int m) { return ((a % m) + m) % m; }
 
         /// <summary>Every colour the ground drawing writes.</summary>
-        internal static (Color Wall, Color Floor, Color Roof, Color Stone, Color Shade, Color Light) MadeColours
+        internal static (Color Earth, Color Soil, Color Furrow, Color Cobble, Color Mortar, Color CobbleLine) MadeColours
         {
             get { return (Earth, Soil, Furrow, Cobble, Mortar, CobbleLine); }
         }
@@ -272,7 +272,7 @@ namespace BrasaVo.Cartographer
         }
 
         /// <summary>Whether any of a mask cell's four neighbours is empty.</summary>
-        internal static bool Edge1(bool[] mask, int px, int py, int n)
+        internal static bool OuterEdge(bool[] mask, int px, int py, int n)
         {
             int i = py * n + px;
             // The board's border counts as filled, the same as in Edge.
@@ -292,17 +292,17 @@ namespace BrasaVo.Cartographer
 
         /// <summary>Marks for the doors standing on a zone: a fill across the door's width with a
         /// line round it. A gate is drawn wider and lighter than a door.</summary>
-        internal static Color32[] DoorMarks(List<(Vector3 at, Vector3 forward, string tag)> doors, int x, int z, int n)
+        internal static Color32[] DoorMarks(List<(Vector3 at, Vector3 forward, string name)> doors, int x, int z, int n)
         {
             // Cells with no door stay at Color32 zero, which is fully clear. Where doors overlap,
             // the later one in the list wins.
             Color32[] marks = new Color32[n * n];
             // Zones are 32 m. The board starts 4 m before the zone on each axis, so marks can run
             // past the zone's edge.
-            float originX = x * 32f - 4f, originZ = z * 32f - 4f;
-            foreach ((Vector3 at, Vector3 forward, string tag) in doors)
+            float originX = x * Detail.TileSize - 4f, originZ = z * Detail.TileSize - 4f;
+            foreach ((Vector3 at, Vector3 forward, string name) in doors)
             {
-                bool gate = tag.IndexOf("gate", StringComparison.OrdinalIgnoreCase) >= 0 || tag.IndexOf("grate", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool gate = name.IndexOf("gate", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("grate", StringComparison.OrdinalIgnoreCase) >= 0;
                 // Widths are in metres, turned into cells of half a metre. A door at 2 m gives a
                 // half width of 2 cells and a gate at 4 m gives 4.
                 float halfWidth = (gate ? 4 : 2) / 2f / 0.5f;
@@ -387,11 +387,11 @@ namespace BrasaVo.Cartographer
         internal static Color32[] TreeMarks(List<(Vector3 at, string name, float scale)> trees, int x, int z, int n)
         {
             Color32[] marks = new Color32[n * n];
-            float originX = x * 32f - 4f, originZ = z * 32f - 4f;
+            float originX = x * Detail.TileSize - 4f, originZ = z * Detail.TileSize - 4f;
             // This sorts the caller's list in place. Trees are drawn from the largest z down, so
             // the one drawn last lies over the others.
             trees.Sort((a, b) => b.at.z.CompareTo(a.at.z)); // nearer the camera goes over the top
-            foreach ((Vector3 at, string name, float scaleIn) in trees)
+            foreach ((Vector3 at, string name, float scale) in trees)
             {
                 TreeStyle s = TreeLook(name.Replace("(Clone)", ""));
                 // a hash of the position, for a small spread in size, turn and tone
@@ -399,17 +399,17 @@ namespace BrasaVo.Cartographer
                 h ^= h >> 13; h *= 0x4BF19F61;
                 // The scale is clamped to 0.6 to 1.6 and the size jitter runs from 0.92 to 1.08.
                 // An oak at scale 1 and no jitter has a radius of 6.5 × 1.75, about 11.4 cells.
-                float scale = BaseRadius * s.Size * Mathf.Clamp(scaleIn, .6f, 1.6f)
+                float radius = BaseRadius * s.Size * Mathf.Clamp(scale, .6f, 1.6f)
                     * (.92f + (h & 255) / 255f * .16f);
                 // Turn and tone take other bytes of the hash, so they vary apart from size. The
                 // tone runs from 0.94 to 1.06.
                 float turn = (h >> 8 & 255) / 255f * Mathf.PI * 2;
                 float tone = .94f + (h >> 16 & 255) / 255f * .12f;
-                var tree = new Tree(s, scale, turn, tone);
+                var tree = new Tree(s, radius, turn, tone);
                 float sx = (at.x - originX) / 0.5f, sz = (at.z - originZ) / 0.5f;
                 // The 1.35 leaves room for lobes, the wobble and the lean of reaching trees past
                 // the radius. For that oak it gives ceil(15.4 + 2), which is 19 cells.
-                int reach = Mathf.CeilToInt(scale * 1.35f + 2);
+                int reach = Mathf.CeilToInt(radius * 1.35f + 2);
                 for (int j = Mathf.FloorToInt(sz) - reach; j <= Mathf.CeilToInt(sz) + reach; j++)
                     for (int i = Mathf.FloorToInt(sx) - reach; i <= Mathf.CeilToInt(sx) + reach; i++)
                     {

@@ -290,11 +290,11 @@ namespace BrasaVo.Cartographer
                     dist = new float[n]; inside = new byte[n];
                     for (int k = 0; k < n; k++) dist[k] = float.MaxValue;
                 }
-                float g = s.R + span;
-                int loX = Mathf.Max(0, Mathf.FloorToInt((s.X - g - x0) / t));
-                int hiX = Mathf.Min(w - 1, Mathf.FloorToInt((s.X + g - x0) / t));
-                int loZ = Mathf.Max(0, Mathf.FloorToInt((s.Z - g - z0) / t));
-                int hiZ = Mathf.Min(h - 1, Mathf.FloorToInt((s.Z + g - z0) / t));
+                float reach = s.R + span;
+                int loX = Mathf.Max(0, Mathf.FloorToInt((s.X - reach - x0) / t));
+                int hiX = Mathf.Min(w - 1, Mathf.FloorToInt((s.X + reach - x0) / t));
+                int loZ = Mathf.Max(0, Mathf.FloorToInt((s.Z - reach - z0) / t));
+                int hiZ = Mathf.Min(h - 1, Mathf.FloorToInt((s.Z + reach - z0) / t));
                 for (int y = loZ; y <= hiZ; y++)
                 {
                     float dz = z0 + (y + .5f) * t - s.Z;
@@ -339,12 +339,12 @@ namespace BrasaVo.Cartographer
 
         private static Color32[] Paint(List<CoverShape> shapes, float x0, float z0, int w, int h, float t)
         {
-            var outs = Depth(shapes, true, x0, z0, w, h, t);
-            var plains = Depth(shapes, false, x0, z0, w, h, t);
+            var onDepth = Depth(shapes, true, x0, z0, w, h, t);
+            var offDepth = Depth(shapes, false, x0, z0, w, h, t);
             var px = new Color32[w * h];
             for (int i = 0; i < px.Length; i++)
             {
-                float d = outs != null ? outs[i] : float.MaxValue;
+                float d = onDepth != null ? onDepth[i] : float.MaxValue;
                 // cov goes from 1 at half a texel inside to 0 at half a texel outside. At t = 0.5,
                 // edge is 1 at d = -1.25 and 0 at d = -2.
                 float cov = Mathf.Clamp01(0.5f - d / t);
@@ -354,9 +354,9 @@ namespace BrasaVo.Cartographer
                 float b = Mathf.Lerp(Fill.b, Edge.b, edge);
                 float a = Mathf.Lerp(Fill.a, Edge.a, edge) * cov;
                 float oa = 0f;
-                if (plains != null)
+                if (offDepth != null)
                 {
-                    float dp = plains[i];
+                    float dp = offDepth[i];
                     float po = Mathf.Clamp01(0.5f - dp / t);
                     float pe = Mathf.Clamp01(0.5f + (dp + Rim) / t);
                     oa = Mathf.Lerp(OutFill.a, OutEdge.a, pe) * po;
@@ -370,11 +370,11 @@ namespace BrasaVo.Cartographer
                     }
                 }
                 // Outside both kinds: take the grey edge colour where the grey shapes are nearer.
-                if (plains != null && cov <= 0f && oa <= 0f)
+                if (offDepth != null && cov <= 0f && oa <= 0f)
                 {
                     // Alpha is zero here, so this colour shows only through bilinear filtering and
                     // mipmaps next to the edge.
-                    if (outs == null || plains[i] < d)
+                    if (onDepth == null || offDepth[i] < d)
                     {
                         r = OutEdge.r; g = OutEdge.g; b = OutEdge.b;
                     }

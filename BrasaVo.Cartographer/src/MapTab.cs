@@ -994,7 +994,7 @@ namespace BrasaVo.Cartographer
             // Portals cannot be renamed here, and a name is at most 40 characters.
             if (pin.Kind != "portal" && TextInput.instance != null)
             {
-                TextInput.instance.RequestText(new Naming(pin.Id), "$brasavo_cartographer_name_mark", 40);
+                TextInput.instance.RequestText(new Naming(pin.Id), "$brasavo_cartographer_name_mark", Server.LabelLength);
             }
         }
 
@@ -1356,7 +1356,7 @@ namespace BrasaVo.Cartographer
                 Sprite picture = Icons.GamePlace(site.Value);
                 // Every location gets a size and a name even without an icon, but only those with
                 // a sprite go into found and get a mark.
-                sizes[site.Key] = 1.15f;
+                sizes[site.Key] = Kinds.GamePlaceSize;
                 // The prefix tells NameGameMarks this is a location. Pin names are localized or
                 // taken as boss names instead.
                 names[site.Key] = PlacePrefix + site.Value;
@@ -1393,7 +1393,7 @@ namespace BrasaVo.Cartographer
                 // Entries are keyed by position, so a kept pin on a location's spot replaces that
                 // location's icon and name.
                 found[pin.m_pos] = Icons.GamePin(pin.m_type, pin.m_name) ?? pin.m_icon;
-                sizes[pin.m_pos] = pin.m_type == Minimap.PinType.Boss ? 1.3f : 1.35f;
+                sizes[pin.m_pos] = pin.m_type == Minimap.PinType.Boss ? Kinds.GameBossSize : 1.35f;
                 names[pin.m_pos] = pin.m_name;
             }
             // Only a change is drawn again
@@ -1446,7 +1446,7 @@ namespace BrasaVo.Cartographer
                 if (!v.Game.ContainsKey(place.Key))
                 {
                     // 1.15 is used when no size is known, the same as for locations.
-                    v.Game[place.Key] = NewMarker(v, place.Value, baseSize * (_gameSizes.TryGetValue(place.Key, out float size) ? size : 1.15f));
+                    v.Game[place.Key] = NewMarker(v, place.Value, baseSize * (_gameSizes.TryGetValue(place.Key, out float size) ? size : Kinds.GamePlaceSize));
                     v.Game[place.Key].Pos = place.Key;
                     v.Game[place.Key].Kind = "game";
                 }
@@ -1584,7 +1584,7 @@ namespace BrasaVo.Cartographer
             /// <summary>
             /// One layer for each sharp level from 0 to 6, with 0 the finest.
             /// </summary>
-            public readonly RectTransform[] SharpLevels = new RectTransform[7];
+            public readonly RectTransform[] SharpLevels = new RectTransform[SharpMap.Levels];
             public readonly Dictionary<long, RawImage> Sharp = new Dictionary<long, RawImage>();
             public GameFog Fog;
             public float DetailAlpha;
@@ -1897,7 +1897,7 @@ namespace BrasaVo.Cartographer
             Rect uv = raw.uvRect;
             Rect box = raw.rectTransform.rect;
             int size = map.m_textureSize;
-            float pxPerM = map.m_pixelSize;
+            float metersPerPixel = map.m_pixelSize;
 
             // How wide one map pixel is on the screen: the detail fades in as it grows
             bool on = Plugin.DetailedMapOn && Client.Synced && Client.FogTexture != null && raw.material.GetTexture("_FogTex") == Client.FogTexture;
@@ -1913,7 +1913,7 @@ namespace BrasaVo.Cartographer
 
             // The level: world metres per screen pixel, halved for each level up
             int level = Mathf.Clamp(Mathf.FloorToInt(Mathf.Log(Mathf.Max(
-                pxPerM * size * uv.width / Mathf.Max(box.width, 1f),
+                metersPerPixel * size * uv.width / Mathf.Max(box.width, 1f),
                 0.5f) / 0.5f, 2f)), 0, 6);
             // A coarser level asked for first, to fill in quickly
             int best = Mathf.Min(level + 2, 6);
@@ -1927,9 +1927,9 @@ namespace BrasaVo.Cartographer
             {
                 // The view in world metres
                 (float xMin, float xMax) = (
-                    (uv.xMin * size - size / 2f) * pxPerM, (uv.xMax * size - size / 2f) * pxPerM);
+                    (uv.xMin * size - size / 2f) * metersPerPixel, (uv.xMax * size - size / 2f) * metersPerPixel);
                 (float zMin, float zMax) = (
-                    (uv.yMin * size - size / 2f) * pxPerM, (uv.yMax * size - size / 2f) * pxPerM);
+                    (uv.yMin * size - size / 2f) * metersPerPixel, (uv.yMax * size - size / 2f) * metersPerPixel);
                 // The coarser level (two up, at most 6) is asked for first. The exact level is
                 // asked for only when it differs.
                 SharpMap.Want(xMin, zMin, xMax, zMax, best);
@@ -1958,9 +1958,9 @@ namespace BrasaVo.Cartographer
                 // This is a chunk's corner in uv. Say chunks are 512 m, a pixel is 8 m and the map
                 // is 2048 pixels: X = 1 gives (64 + 1024) / 2048 = 0.53125, and cw = 64 / 2048 =
                 // 0.03125.
-                float cu = (chunk.X * chunk.ChunkSize / pxPerM + size / 2f) / size;
-                float cz = (chunk.Z * chunk.ChunkSize / pxPerM + size / 2f) / size;
-                float cw = chunk.ChunkSize / pxPerM / size;
+                float cu = (chunk.X * chunk.ChunkSize / metersPerPixel + size / 2f) / size;
+                float cz = (chunk.Z * chunk.ChunkSize / metersPerPixel + size / 2f) / size;
+                float cw = chunk.ChunkSize / metersPerPixel / size;
                 // Only chunks of the map look in use, at this level or coarser, and touching the
                 // view are drawn. Coarser ones stay underneath while finer ones arrive.
                 bool onView = on && chunk.Look == look && chunk.Level >= level &&
@@ -1972,9 +1972,8 @@ namespace BrasaVo.Cartographer
                 if (onView)
                 {
                     float pw = cw / uv.width * box.width;
-                    Vector2 position = new Vector2((cu - uv.xMin) / uv.width * box.width,
+                    img.rectTransform.anchoredPosition = new Vector2((cu - uv.xMin) / uv.width * box.width,
                         (cz - uv.yMin) / uv.height * box.height);
-                    img.rectTransform.anchoredPosition = position;
                     // Half a pixel of overlap keeps seams from showing between neighbouring
                     // chunks.
                     img.rectTransform.sizeDelta = new Vector2(pw + 0.5f, pw + 0.5f);
@@ -2073,7 +2072,7 @@ namespace BrasaVo.Cartographer
             // Each patch's world rectangle through the board's current uv;
             // whatever falls outside the view is cut off
             Rect uv = v.Image.uvRect;
-            Rect box = ((RectTransform)v.Image.rectTransform).rect;
+            Rect box = v.Image.rectTransform.rect;
             float world = map.m_textureSize * map.m_pixelSize;
             for (int i = 0; i < areas.Count; i++)
             {
@@ -2165,11 +2164,11 @@ namespace BrasaVo.Cartographer
 
             RawImage img = v.Image;
             Rect uv = img.uvRect;
-            Rect box = ((RectTransform)img.rectTransform).rect;
+            Rect box = img.rectTransform.rect;
             int size = map.m_textureSize;
-            float pxPerM = map.m_pixelSize;
+            float metersPerPixel = map.m_pixelSize;
             // A tile's width on the screen
-            float tileScreen = 32f / pxPerM / size / uv.width * box.width;
+            float tileScreen = Detail.TileSize / metersPerPixel / size / uv.width * box.width;
 
             // Tiles are 32 m. Say a pixel is 8 m and the view runs from -100 to 100 map pixels:
             // that is -800 to 800 m, so tiles -25 through 25 are asked for, around the view's
@@ -2181,19 +2180,19 @@ namespace BrasaVo.Cartographer
                 float z0 = uv.yMin * size - size / 2f, z1 = uv.yMax * size - size / 2f;
                 // The tiles in view are asked for
                 DetailAsker.Look(
-                    Mathf.FloorToInt(x0 * pxPerM / metersPerTile), Mathf.FloorToInt(z0 * pxPerM / metersPerTile),
-                    Mathf.FloorToInt(x1 * pxPerM / metersPerTile), Mathf.FloorToInt(z1 * pxPerM / metersPerTile),
-                    new Vector3((x0 + x1) / 2f * pxPerM, 0f, (z0 + z1) / 2f * pxPerM), map);
+                    Mathf.FloorToInt(x0 * metersPerPixel / metersPerTile), Mathf.FloorToInt(z0 * metersPerPixel / metersPerTile),
+                    Mathf.FloorToInt(x1 * metersPerPixel / metersPerTile), Mathf.FloorToInt(z1 * metersPerPixel / metersPerTile),
+                    new Vector3((x0 + x1) / 2f * metersPerPixel, 0f, (z0 + z1) / 2f * metersPerPixel), map);
             }
             // Tiles outside the view, or on a board with detail faded out, are switched off.
-            foreach (var polygon in v.Details)
+            foreach (var tile in v.Details)
             {
-                int tx = Detail.KeyX(polygon.Key), tz = Detail.KeyZ(polygon.Key);
-                float cu = (tx * 32f / pxPerM + size / 2f) / size;
-                float cz = (tz * 32f / pxPerM + size / 2f) / size;
-                float ow = 32f / pxPerM / size;
+                int tx = Detail.KeyX(tile.Key), tz = Detail.KeyZ(tile.Key);
+                float cu = (tx * Detail.TileSize / metersPerPixel + size / 2f) / size;
+                float cz = (tz * Detail.TileSize / metersPerPixel + size / 2f) / size;
+                float ow = Detail.TileSize / metersPerPixel / size;
                 bool onView = v.DetailAlpha > 0 && cu + ow > uv.xMin && cu < uv.xMax && cz + ow > uv.yMin && cz < uv.yMax;
-                GameObject go = polygon.Value.transform.parent.gameObject;
+                GameObject go = tile.Value.transform.parent.gameObject;
                 if (go.activeSelf != onView)
                 {
                     go.SetActive(onView);
@@ -2207,32 +2206,32 @@ namespace BrasaVo.Cartographer
                     // Child 0 is the "before" picture, made first in the holder. In the mask
                     // below, 1 means left, 2 right, 4 below and 8 above. A tile whose only painted
                     // neighbour is on its right gets 1 | 4 | 8 = 13.
-                    RawImage rim = go.transform.GetChild(0).GetComponent<RawImage>();
+                    RawImage before = go.transform.GetChild(0).GetComponent<RawImage>();
                     // The sides where no painted tile follows are open
                     int open = (!Painted(tx - 1, tz) ? 1 : 0) | (Painted(tx + 1, tz) ? 0 : 2) |
                                (Painted(tx, tz - 1) ? 0 : 4) | (Painted(tx, tz + 1) ? 0 : 8);
-                    ((FadedTile)polygon.Value).Open = open;
-                    ((FadedTile)rim).Open = open;
+                    ((FadedTile)tile.Value).Open = open;
+                    ((FadedTile)before).Open = open;
                     // "now" fades in over "before" as the tile changes
                     Texture2D picTexture = null, beforeTexture = null;
                     // At 1 the "now" picture shows fully, and "before" is not shown.
-                    float nowFate = 1f;
-                    if (DetailTiles.All.TryGetValue(polygon.Key, out DetailTiles.Tile done))
+                    float nowFade = 1f;
+                    if (DetailTiles.All.TryGetValue(tile.Key, out DetailTiles.Tile done))
                     {
                         picTexture = DetailTiles.TextureOf(done);
                         beforeTexture = done.Before;
-                        nowFate = DetailTiles.Fresh(done.ChangedAt);
+                        nowFade = DetailTiles.Fresh(done.ChangedAt);
                     }
-                    else if (DetailTiles.Fading.TryGetValue(polygon.Key, out var fading))
+                    else if (DetailTiles.Fading.TryGetValue(tile.Key, out var fading))
                     {
                         beforeTexture = fading.Item1;
-                        nowFate = DetailTiles.Fresh(fading.Item2);
+                        nowFade = DetailTiles.Fresh(fading.Item2);
                     }
-                    Show(polygon.Value, picTexture, v.DetailAlpha * nowFate);
+                    Show(tile.Value, picTexture, v.DetailAlpha * nowFade);
                     // While "now" fades in over a picture it replaces, "before" stays at full
                     // strength beneath it. When a tile loses its picture, "before" instead fades
-                    // out as nowFate rises.
-                    Show(rim, nowFate < 1f ? beforeTexture : null, picTexture != null ? v.DetailAlpha : v.DetailAlpha * (1f - nowFate));
+                    // out as nowFade rises.
+                    Show(before, nowFade < 1f ? beforeTexture : null, picTexture != null ? v.DetailAlpha : v.DetailAlpha * (1f - nowFade));
                 }
             }
         }
@@ -2285,9 +2284,9 @@ namespace BrasaVo.Cartographer
         {
             RawImage raw = v.Image;
             Rect uv = raw.uvRect;
-            Rect box = ((RectTransform)raw.rectTransform).rect;
+            Rect box = raw.rectTransform.rect;
             int size = map.m_textureSize;
-            float pxPerM = map.m_pixelSize;
+            float metersPerPixel = map.m_pixelSize;
             // Names show only on the big board, and only below the game's own show-names zoom.
             bool showText = v.Large && map.LargeZoom < map.m_showNamesZoom;
             HashSet<string> hidden = Plugin.Hidden;
@@ -2302,16 +2301,16 @@ namespace BrasaVo.Cartographer
             {
                 // This is the same uv mapping as the map texture: a position of 0 m lands at uv
                 // 0.5.
-                float u = (marker.Pos.x / pxPerM + size / 2f) / size;
-                float z = (marker.Pos.z / pxPerM + size / 2f) / size;
+                float u = (marker.Pos.x / metersPerPixel + size / 2f) / size;
+                float z = (marker.Pos.z / metersPerPixel + size / 2f) / size;
                 // The test is strictly inside the view. Marks of hidden kinds, and hidden pins
                 // while they are not to be shown, also count as outside.
                 bool inside = u > uv.xMin && u < uv.xMax && z > uv.yMin && z < uv.yMax && !hidden.Contains(marker.Kind) && (!marker.Hidden || showHidden);
-                float fate = thinZoom <= marker.UpTo ? 1f : 0f;
+                float target = thinZoom <= marker.UpTo ? 1f : 0f;
                 // The target is 1 while the board's thinning zoom is at or under the mark's UpTo.
                 // A mark entering the view, or drawn for the first time, takes its target at once.
                 // Only marks already in view fade, by step each call.
-                marker.Fade = inside && marker.Fade >= 0f ? Mathf.MoveTowards(marker.Fade, fate, step) : fate;
+                marker.Fade = inside && marker.Fade >= 0f ? Mathf.MoveTowards(marker.Fade, target, step) : target;
                 bool wanted = inside && marker.Fade > 0f;
                 if (marker.Rect.gameObject.activeSelf != wanted)
                 {
@@ -2346,10 +2345,10 @@ namespace BrasaVo.Cartographer
                         MakeName(marker);
                     }
                     // The caption hides a plate that says the same
-                    bool fits = showText && !(marker == _hoverMark && _hoverAlpha > 0 && marker.Wanted == (marker.HoverName ?? marker.FullName));
-                    if (marker.Name != null && marker.Name.activeSelf != fits)
+                    bool nameShown = showText && !(marker == _hoverMark && _hoverAlpha > 0 && marker.Wanted == (marker.HoverName ?? marker.FullName));
+                    if (marker.Name != null && marker.Name.activeSelf != nameShown)
                     {
-                        marker.Name.SetActive(fits);
+                        marker.Name.SetActive(nameShown);
                     }
                 }
             }
@@ -2373,8 +2372,8 @@ namespace BrasaVo.Cartographer
             {
                 return 0f;
             }
-            float bigScreen = ((RectTransform)_big.Image.rectTransform).rect.height;
-            float ourScreen = ((RectTransform)v.Image.rectTransform).rect.height;
+            float bigScreen = _big.Image.rectTransform.rect.height;
+            float ourScreen = v.Image.rectTransform.rect.height;
             if (bigScreen <= 0 || ourScreen <= 0)
             {
                 return 0f;
@@ -2501,9 +2500,9 @@ namespace BrasaVo.Cartographer
                 _sight.fontSizeMin = 11f;
                 _sight.fontSizeMax = 17f;
             }
-            (int explorerHelmet, List<Detector.SightRow> effect) = Detector.Status(Player.m_localPlayer);
+            (int percent, List<Detector.SightRow> effect) = Detector.Status(Player.m_localPlayer);
             // Every line is its own row (icon and words)
-            _sight.text = Localization.instance.Localize("$brasavo_cartographer_sight", string.Format("<color=#ffd27a>{0}</color>", explorerHelmet));
+            _sight.text = Localization.instance.Localize("$brasavo_cartographer_sight", string.Format("<color=#ffd27a>{0}</color>", percent));
             // The rows are pooled. More are made when more effects come, and the extras are
             // switched off when fewer remain.
             while (SightRows.Count < effect.Count)
@@ -2608,9 +2607,9 @@ namespace BrasaVo.Cartographer
             _options.Find("nospawn")?.gameObject.SetActive(Plugin.NoSpawnAllowedHere);
             // Sliders take the rows after the ticks, and ReflowOptions packs everything again.
             // SliderRow copies a tick's words for its label, so the ticks must come first.
-            _iconSize = PercentSlider("iconsize", "$brasavo_cartographer_tick_iconsize", Options.Count, Plugin.IconSize, 50, 200);
+            _iconSize = PercentSlider("iconsize", "$brasavo_cartographer_tick_iconsize", Options.Count, Plugin.IconSize, Plugin.IconSizeLeast, Plugin.IconSizeMost);
             _patchSize = PatchSizeSlider(Options.Count + 1);
-            _fadeDistance = PercentSlider("fadedistance", "$brasavo_cartographer_tick_fadedistance", Options.Count + 2, Plugin.FadeDistance, 50, 200);
+            _fadeDistance = PercentSlider("fadedistance", "$brasavo_cartographer_tick_fadedistance", Options.Count + 2, Plugin.FadeDistance, Plugin.FadeDistanceLeast, Plugin.FadeDistanceMost);
             // This row is hidden while thinning is off. Update shows it again once thinning comes
             // on.
             _fadeDistance.transform.parent.gameObject.SetActive(Plugin.ThinOn);
@@ -2768,10 +2767,10 @@ namespace BrasaVo.Cartographer
             {
                 return;
             }
-            string same = PatchSizeText(Plugin.Patches);
-            if (_patchSizeLabel.text != same)
+            string wanted = PatchSizeText(Plugin.Patches);
+            if (_patchSizeLabel.text != wanted)
             {
-                _patchSizeLabel.text = same;
+                _patchSizeLabel.text = wanted;
             }
         }
 
@@ -2900,15 +2899,15 @@ namespace BrasaVo.Cartographer
             {
                 return;
             }
-            string them = Localization.instance.Localize(ours);
+            string text = Localization.instance.Localize(ours);
             // The game's words are remembered whenever the label differs from ours, then swapped
             // out. When leaving, they come back only if the label still shows ours.
-            if (tab && label.text != them)
+            if (tab && label.text != text)
             {
                 gameText = label.text;
-                label.text = them;
+                label.text = text;
             }
-            else if (!tab && gameText != null && label.text == them)
+            else if (!tab && gameText != null && label.text == text)
             {
                 label.text = Localization.instance.Localize(gameText);
             }

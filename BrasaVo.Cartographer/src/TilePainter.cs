@@ -219,8 +219,8 @@ namespace BrasaVo.Cartographer
             // A stored zero vector means no per-axis scale; the uniform scalar, default 1, is used
             // instead.
             if (scale != Vector3.zero) return scale;
-            float one = zdo.GetFloat(ZDOVars.s_scaleScalarHash, 1f);
-            return new Vector3(one, one, one);
+            float uniform = zdo.GetFloat(ZDOVars.s_scaleScalarHash, 1f);
+            return new Vector3(uniform, uniform, uniform);
         }
 
         // ------------------------------------------------------------------
@@ -268,7 +268,7 @@ namespace BrasaVo.Cartographer
             // as empty.
             if (hash == 0) return 0;
             // The low byte marks the version of the drawing.
-            return (hash & 0xFFFFFF00u) | 0x14u;
+            return (hash & ~Detail.StyleMask) | Detail.Style;
         }
 
         /// <summary>Whether a world zone's ground belongs on a tile's picture: the zone's middle
@@ -334,11 +334,11 @@ namespace BrasaVo.Cartographer
         {
             if (job.Sig == 0) return;
             int tx = job.Tx, tz = job.Tz;
-            const int n = 80;
+            const int n = Detail.Painted;
             // The picture is 80 pixels of 0.5 m (40 m) starting 4 m before the tile's 32 m grid
             // step, so neighbouring tiles overlap by 4 m on each side.
-            float ox = tx * 32f - 4f;
-            float oz = tz * 32f - 4f;
+            float ox = tx * Detail.TileSize - 4f;
+            float oz = tz * Detail.TileSize - 4f;
             var trees = new List<(Vector3 pos, string name, float scale)>();
             var doors = new List<(Vector3 pos, Vector3 across, string name)>();
             var rock = new bool[n * n];
@@ -458,13 +458,13 @@ namespace BrasaVo.Cartographer
                     else if (DetailBaker.Beside(walls, col, row, n))
                         pixel = Palette.Of(material[Neighbour(walls, col, row, n)]).Line;
                     else if (log[i])
-                        pixel = DetailBaker.Edge1(log, col, row, n) ? DetailBaker.LogLine : DetailBaker.LogFill;
+                        pixel = DetailBaker.OuterEdge(log, col, row, n) ? DetailBaker.LogLine : DetailBaker.LogFill;
                     else if (rock[i])
                     {
                         var (fill, line) = rockColours[rockStyle[i]];
                         Color body = rockTone[i] == 1 ? ShadeOf(fill) : rockTone[i] == 2 ? LightOf(fill) : fill;
                         Color edge = rockBig[i] ? Color.Lerp(line, fill, 0.5f) : line;
-                        pixel = DetailBaker.Edge1(rock, col, row, n) ? edge : body;
+                        pixel = DetailBaker.OuterEdge(rock, col, row, n) ? edge : body;
                     }
                     else if (grounds[i] != DetailBaker.Ground.None)
                     {
@@ -489,7 +489,7 @@ namespace BrasaVo.Cartographer
         /// near a part of the floor that isn't edge.</summary>
         private static bool Outline(bool[] mask, int px, int py, int n)
         {
-            if (DetailBaker.Edge1(mask, px, py, n)) return true;
+            if (DetailBaker.OuterEdge(mask, px, py, n)) return true;
             if (!DetailBaker.Edge(mask, px, py, n)) return false;
             // A pixel on the inner ring is drawn as line only if a non-edge floor pixel lies
             // within 3 pixels, so floors too narrow to have an inside get no double line.
@@ -970,8 +970,8 @@ namespace BrasaVo.Cartographer
                     pack.ReadVector3(); pack.ReadSingle();            // position, rotation
                     var saved = pack.ReadInt();
                     int expected = (data.Width + 1) * (data.Width + 1);
-                    var level = new bool[expected];
-                    var shape = new float[expected];
+                    var height = new bool[expected];
+                    var level = new float[expected];
                     var smooth = new float[expected];
                     for (int i = 0; i < saved; i++)
                     {
@@ -980,7 +980,7 @@ namespace BrasaVo.Cartographer
                         if (edited) { l = pack.ReadSingle(); s = pack.ReadSingle(); }
                         // Entries are still read past the grid so the package stays aligned for
                         // the paint section that follows.
-                        if (i < level.Length) { level[i] = edited; shape[i] = l; smooth[i] = s; }   // entries past the grid are dropped
+                        if (i < height.Length) { height[i] = edited; level[i] = l; smooth[i] = s; }   // entries past the grid are dropped
                     }
                     // Paint is saved either at the vertex grid's size or at the cell grid's; the latter is
                     // spread onto the vertex grid.
@@ -1014,12 +1014,12 @@ namespace BrasaVo.Cartographer
                     }
                     else
                         for (int i = 0; i < cells && i < paint.Length; i++) { paint[i] = ringPaint[i]; masks[i] = ringMask[i]; }
-                    data.Height = level;
+                    data.Height = height;
                     data.Paint = paint;
                     data.Mask = masks;
                     // Level and Smooth are kept only when every vertex was saved; a shorter list
                     // would misplace them.
-                    if (saved == expected) { data.Level = shape; data.Smooth = smooth; }
+                    if (saved == expected) { data.Level = level; data.Smooth = smooth; }
                     data.Operations = operations;
                 }
                 catch (Exception ex)

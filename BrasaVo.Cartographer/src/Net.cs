@@ -304,7 +304,7 @@ namespace BrasaVo.Cartographer
             if (!ZNet.instance.IsServer() || !Server.Loaded || !Ours(pkg, "report")) return;
             var count = pkg.ReadInt();
             if (count < 0 || count > MaxPins) return;
-            var seen = 0;
+            var patches = 0;
             for (var i = 0; i < count; i++)
             {
                 var pin = Pin.Read(pkg);
@@ -314,7 +314,7 @@ namespace BrasaVo.Cartographer
                     || Standing.Applies(pin.Kind, pin.Source)
                     && !Standing.StandsAt(pin.Source, pin.Pos)) continue;
                 // Patch pins are limited per report.
-                if (Kinds.PatchOf(pin.Kind, pin.Source) != null && ++seen > MaxPatches) continue;
+                if (Kinds.PatchOf(pin.Kind, pin.Source) != null && ++patches > MaxPatches) continue;
                 Server.Offer(pin.Kind, pin.Source, pin.Pos, pin.Link, pin.Label, pin.Count, pin.MinedOut);
             }
             var size = pkg.ReadInt();

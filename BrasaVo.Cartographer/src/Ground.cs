@@ -145,16 +145,16 @@ namespace BrasaVo.Cartographer
                 return false;
             }
 
-            int at2 = row * Pitch + column;
+            int vertex = row * Pitch + column;
             // The paint flag must be set and green must exceed 0.5 before the margin check below.
-            if (at2 >= made.Paint.Length || !made.Paint[at2] || made.Mask[at2].g <= 0.5f)
+            if (vertex >= made.Paint.Length || !made.Paint[vertex] || made.Mask[vertex].g <= 0.5f)
             {
                 return false;
             }
 
             // Green has to be more than 0.05 above the biome's own ground green to count as
             // worked.
-            return made.Mask[at2].g > BaseGreen(ZoneOf(id), centre, column, row) + 0.05f;
+            return made.Mask[vertex].g > BaseGreen(ZoneOf(id), centre, column, row) + 0.05f;
         }
 
         private static float BaseGreen(Zone zone, Vector3 centre, int l, int k)
@@ -172,13 +172,13 @@ namespace BrasaVo.Cartographer
 
             // The row and column weights are smoothstepped fractions across the zone. k = 32 gives
             // 0.5.
-            float b00 = DUtils.SmoothStep(0f, 1f, (float)(k / (double)Width));
+            float rowT = DUtils.SmoothStep(0f, 1f, (float)(k / (double)Width));
             float t = DUtils.SmoothStep(0f, 1f, (float)(l / (double)Width));
             world.GetBiomeHeight(zone.B0, x, z, out Color a, false, true);
             world.GetBiomeHeight(zone.B1, x, z, out Color b, false, true);
             world.GetBiomeHeight(zone.B2, x, z, out Color c, false, true);
             world.GetBiomeHeight(zone.B3, x, z, out Color d, false, true);
-            return Color.Lerp(Color.Lerp(a, b, t), Color.Lerp(c, d, t), b00).g;
+            return Color.Lerp(Color.Lerp(a, b, t), Color.Lerp(c, d, t), rowT).g;
         }
 
         /// <summary>
@@ -214,9 +214,9 @@ namespace BrasaVo.Cartographer
             }
 
             WorldGenerator world = WorldGenerator.instance;
-            Vector3 cornerCentre = ZoneSystem.GetZonePos(id);
-            float x = cornerCentre.x - Width / 2f;
-            float z = cornerCentre.z - Width / 2f;
+            Vector3 centre = ZoneSystem.GetZonePos(id);
+            float x = centre.x - Width / 2f;
+            float z = centre.z - Width / 2f;
             // The biomes are sampled at the zone's four corners; BaseHeight and BaseGreen blend
             // between them.
             zone = new Zone
@@ -246,7 +246,7 @@ namespace BrasaVo.Cartographer
                     Visited.Clear();
                     FindObjects(ZDOMan.instance, id, Found, Visited);
                     // The one with the most operations wins.
-                    int operationsOf = -1;
+                    int mostOperations = -1;
                     foreach (ZDO z in Found)
                     {
                         if (z == null || !z.IsValid() || z.GetPrefab() != TerrainPrefab)
@@ -255,9 +255,9 @@ namespace BrasaVo.Cartographer
                         }
 
                         TilePainter.GroundData candidate = TilePainter.GroundData.Of(z);
-                        if (candidate != null && candidate.Operations > operationsOf)
+                        if (candidate != null && candidate.Operations > mostOperations)
                         {
-                            operationsOf = candidate.Operations;
+                            mostOperations = candidate.Operations;
                             zone.Terrain = z;
                         }
                     }
@@ -313,7 +313,7 @@ namespace BrasaVo.Cartographer
                 return world.GetBiomeHeight(zone.B0, x, z, out _, false, true);
             }
 
-            float b00 = DUtils.SmoothStep(0f, 1f, (float)(k / (double)Width));
+            float rowT = DUtils.SmoothStep(0f, 1f, (float)(k / (double)Width));
             float t = DUtils.SmoothStep(0f, 1f, (float)(l / (double)Width));
             float a = world.GetBiomeHeight(zone.B0, x, z, out _, false, true);
             float b = world.GetBiomeHeight(zone.B1, x, z, out _, false, true);
@@ -321,7 +321,7 @@ namespace BrasaVo.Cartographer
             float d = world.GetBiomeHeight(zone.B3, x, z, out _, false, true);
             float top = DUtils.Lerp(a, b, t);
             float bottom = DUtils.Lerp(c, d, t);
-            return DUtils.Lerp(top, bottom, b00);
+            return DUtils.Lerp(top, bottom, rowT);
         }
     }
 }

@@ -248,7 +248,7 @@ namespace BrasaVo.Cartographer
                 var zdo = ZDOMan.instance.GetZDO(pin.Link);
                 // Only a boat that has moved more than 8 m from its mark gets the mark moved,
                 // which keeps small drifting from re-moving it.
-                if (zdo != null && Vector3.Distance(zdo.GetPosition(), pin.Pos) > HomeRadius)
+                if (zdo != null && Vector3.Distance(zdo.GetPosition(), pin.Pos) > BoatMoves)
                 {
                     Server.Move(pin, zdo.GetPosition());
                 }
@@ -556,12 +556,12 @@ namespace BrasaVo.Cartographer
             {
                 for (var dz = cz - around; dz <= cz + around; dz++)
                 {
-                    var cx0 = (dx + 0.5f) * Cell - pos.x;
-                    var cz0 = (dz + 0.5f) * Cell - pos.z;
+                    var offX = (dx + 0.5f) * Cell - pos.x;
+                    var offZ = (dz + 0.5f) * Cell - pos.z;
                     // The 144 cap is 12 squared, so only cells whose centre lies within 12 m of
                     // the point count; with a 4 m cell and a 2 cell reach, this takes in the 8 m
                     // home radius and some slack past it.
-                    if (cx0 * cx0 + cz0 * cz0 > 144f)
+                    if (offX * offX + offZ * offZ > 144f)
                     {
                         continue;
                     }
@@ -616,7 +616,6 @@ namespace BrasaVo.Cartographer
                 }
             }
 
-            var hash = RedWispPrefab.GetStableHashCode();
             var made = 0;
             foreach (var pos in PlayerPositions())
             {
@@ -631,11 +630,11 @@ namespace BrasaVo.Cartographer
                         var a = (m * 137.5f + UnityEngine.Random.Range(0f, 360f)) * Mathf.PI / 180f;
                         var r = UnityEngine.Random.Range(3f, 5f);
                         var at = stone.m_position + new Vector3(Mathf.Cos(a) * r, 1.8f, Mathf.Sin(a) * r);
-                        var zdo = ZDOMan.instance.CreateNewZDO(at, hash);
+                        var zdo = ZDOMan.instance.CreateNewZDO(at, RedWispHash);
                         zdo.Persistent = true;
                         zdo.Type = ZDO.ObjectType.Default;
                         zdo.Distant = false;
-                        zdo.SetPrefab(hash);
+                        zdo.SetPrefab(RedWispHash);
                         zdo.SetRotation(Quaternion.identity);
                         zdo.Set(AnchorKey, at);
                         // The stone's position is stored on the wisp; this is what the count above

@@ -32,14 +32,14 @@ namespace BrasaVo.Cartographer
         {
             if (pkg.ReadByte() != 1) return;   // unknown version; nothing is covered
 
-            bool ours   = pkg.ReadBool();
+            bool allowed = pkg.ReadBool();
             bool cleared = pkg.ReadBool();
             bool whole  = pkg.ReadBool();
             int  n      = pkg.ReadInt();
 
-            // When the cover is not ours, the kept pieces are dropped, so Cover ends up holding
+            // When the cover is not allowed, the kept pieces are dropped, so Cover ends up holding
             // only the pieces sent in this packet.
-            if (cleared || !ours) CoverPieces.Clear();
+            if (cleared || !allowed) CoverPieces.Clear();
             for (int i = 0; i < n; i++)
             {
                 ZDOID id = pkg.ReadZDOID();
@@ -55,13 +55,13 @@ namespace BrasaVo.Cartographer
 
             // CoverVersion moves on the first answer or when the permission flips; piece edits
             // alone move it only through the rebuild below.
-            bool changed = !CoverAnswered || CoverAllowed != ours;
+            bool changed = !CoverAnswered || CoverAllowed != allowed;
             CoverAnswered = true;
-            CoverAllowed = ours;
+            CoverAllowed = allowed;
 
-            // Cover is rebuilt only on a whole packet or when the cover is not ours; partial
+            // Cover is rebuilt only on a whole packet or when the cover is not allowed; partial
             // updates wait in CoverPieces until then.
-            if (whole || !ours)
+            if (whole || !allowed)
             {
                 Cover.Clear();
                 foreach (var g in CoverPieces.Values) Cover.AddRange(g);
@@ -134,11 +134,11 @@ namespace BrasaVo.Cartographer
             for (int i = 0; i < n; i++)
             {
                 Pin pin = Pin.Read(pkg);
-                bool merged = Pins.ById.TryGetValue(pin.Id, out Pin was);
+                bool known = Pins.ById.TryGetValue(pin.Id, out Pin was);
                 // Marked as new only once synced and past the join: a pin not seen before, or a
                 // known one that has just grown big enough and is not hidden.
                 bool reveal = Synced && !_joining && !pin.MinedOut
-                              && (!merged || !Kinds.BigEnough(was) && Kinds.BigEnough(pin)
+                              && (!known || !Kinds.BigEnough(was) && Kinds.BigEnough(pin)
                                           && !Hidden.Contains(pin.Id));
                 Pins.Add(pin);
                 if (reveal)
@@ -213,8 +213,8 @@ namespace BrasaVo.Cartographer
                     Proposed.Remove(k);
             }
 
-            if (PendingPins.Count < 500)
-                PendingPins.Add(new Pin { Kind = kind, Source = source, Pos = pos, Link = link, Count = Mathf.Clamp(size, 0, 999) });
+            if (PendingPins.Count < Net.MaxPins)
+                PendingPins.Add(new Pin { Kind = kind, Source = source, Pos = pos, Link = link, Count = Mathf.Clamp(size, 0, Kinds.MostCounted) });
             // Brings the next send forward to a tenth of a second from now, never later than
             // already set.
             _nextSend = Mathf.Min(_nextSend, Time.time + SendNewAfter);
@@ -255,7 +255,7 @@ namespace BrasaVo.Cartographer
                     Paint(idx);
                     // Only the first 20000 unsent pixels are queued; later ones are still marked
                     // and painted.
-                    if (PendingPixels.Count < 20000) PendingPixels.Add(idx);
+                    if (PendingPixels.Count < Net.MaxPixels) PendingPixels.Add(idx);
                 }
             }
         }

@@ -29,7 +29,7 @@ namespace BrasaVo.Cartographer {
     private static float _loadedAt;
 
     /// <summary>How far a mark may stand from the thing it marks.</summary>
-    private const float Fold3 = 3f;
+    private const float MarkReach = 3f;
 
     /// <summary>Objects grouped by zone while a relink runs; null otherwise.</summary>
     private static Dictionary<Vector2s, List<ZDO>> _zoneObjects;
@@ -116,14 +116,14 @@ namespace BrasaVo.Cartographer {
       int a = 0, r = 0, x = 0;
       while (a < added.Count || r < removed.Count || x < pixels.Count) {
         var pkg = Net.NewPackage();
-        var chunk = Mathf.Min(250, added.Count - a);
+        var chunk = Mathf.Min(PinsPerMessage, added.Count - a);
         pkg.Write(chunk);
         for (var i = 0; i < chunk; i++) added[a++].Write(pkg);
         var gone = Mathf.Min(1000, removed.Count - r);
         pkg.Write(gone);
         for (var i = 0; i < gone; i++) pkg.Write(removed[r++]);
         pkg.Write(Fog.Size);
-        var piece = Mathf.Min(12000, pixels.Count - x);
+        var piece = Mathf.Min(PixelsPerMessage, pixels.Count - x);
         pkg.Write(piece); for (var i = 0; i < piece; i++) pkg.Write(pixels[x++]);
         packages.Add(pkg);
       }
@@ -265,9 +265,9 @@ namespace BrasaVo.Cartographer {
         if (Kinds.IsOneOff(prefab) || Kinds.IsBuried(prefab)) {
           var found = link.IsNone() ? null : ZDOMan.instance.GetZDO(link);
           // The object a client names is checked for family, distance, farm and burial. If any
-          // check fails, the nearest fitting object within Fold3 is used instead.
-          if (found == null || !Kinds.SameFamily(found.GetPrefab(), prefab) || Flat(found.GetPosition(), pos) > Fold3 || OnFarm(found)) {
-            found = Nearest(prefab, pos, Fold3, null);
+          // check fails, the nearest fitting object within MarkReach is used instead.
+          if (found == null || !Kinds.SameFamily(found.GetPrefab(), prefab) || Flat(found.GetPosition(), pos) > MarkReach || OnFarm(found)) {
+            found = Nearest(prefab, pos, MarkReach, null);
           }
           if (found == null || !Burial.Exposed(found)) return null;
           if (Kinds.IsOneOff(prefab)) { link = found.m_uid; pos = found.GetPosition(); }
@@ -365,7 +365,7 @@ namespace BrasaVo.Cartographer {
 
     /// <summary>Whether another pin of the same kind already stands at the object.</summary>
     private static bool UnderAnother(ZDO z, Pin pin) =>
-      Pins.Near(z.GetPosition(), 3f).Any(q => q != pin && q.Kind == pin.Kind);
+      Pins.Near(z.GetPosition(), MarkReach).Any(q => q != pin && q.Kind == pin.Kind);
 
     /// <summary>Whether enough wild, uncultivated objects of the kind grow around a place.</summary>
     private static bool WildCluster(int prefab, Vector3 at) {
@@ -487,7 +487,7 @@ namespace BrasaVo.Cartographer {
         } catch (System.Exception ex) { Plugin.Log.LogWarning($"Cartographer: {copy} was not read for mined-out ore: {ex.Message}"); continue; }
         foreach (var p in old.All.OrderBy(p => p.Id)) {
           var prefab = StringExtensionMethods.GetStableHashCode(p.Source ?? "");
-          if (!Kinds.IsMined(prefab) || Pins.ById.ContainsKey(p.Id) || Pins.Near(p.Pos, Fold3).Any(q => q.Kind == p.Kind) || Nearest(prefab, p.Pos, Fold3, null) != null) continue;
+          if (!Kinds.IsMined(prefab) || Pins.ById.ContainsKey(p.Id) || Pins.Near(p.Pos, MarkReach).Any(q => q.Kind == p.Kind) || Nearest(prefab, p.Pos, MarkReach, null) != null) continue;
           if (Offer(p.Kind, p.Source, p.Pos, ZDOID.None, p.Label, p.Count, true)?.MinedOut == true) back++;
         }
       }
@@ -553,7 +553,7 @@ namespace BrasaVo.Cartographer {
       var candidates = new List<(Pin, ZDO, float)>();
       foreach (var p in all) {
         var prefab = StringExtensionMethods.GetStableHashCode(p.Source ?? "");
-        foreach (var z in ObjectsNear(p.Pos, 3f).Where(z => z != null && Kinds.SameFamily(z.GetPrefab(), prefab) && Flat(z.GetPosition(), p.Pos) <= 3f
+        foreach (var z in ObjectsNear(p.Pos, MarkReach).Where(z => z != null && Kinds.SameFamily(z.GetPrefab(), prefab) && Flat(z.GetPosition(), p.Pos) <= MarkReach
             && z.IsValid() && !OnFarm(z) && Burial.Exposed(z))) {
           candidates.Add((p, z, Flat(z.GetPosition(), p.Pos)));
         }
@@ -566,10 +566,10 @@ namespace BrasaVo.Cartographer {
       }
       foreach (var pin in all.Where(p => !matched.ContainsKey(p.Id))) {
         var def = Kinds.Get(pin.Kind);
-        var reach = Mathf.Max(Fold3, def?.Fold ?? 0f);
-        // Only kinds whose Fold exceeds Fold3 get this wider second search; the rest stay
+        var reach = Mathf.Max(MarkReach, def?.Fold ?? 0f);
+        // Only kinds whose Fold exceeds MarkReach get this wider second search; the rest stay
         // unmatched.
-        if (reach <= Fold3) continue;
+        if (reach <= MarkReach) continue;
         var other = Nearest(StringExtensionMethods.GetStableHashCode(pin.Source ?? ""), pin.Pos, reach, taken,
           z => UnderAnother(z, pin));
         if (other != null) { matched[pin.Id] = other; taken.Add(other.m_uid); }
@@ -645,7 +645,7 @@ namespace BrasaVo.Cartographer {
         // wider only after 15 seconds of missing, or straight away if no destruction was noted.
         if (!lost || give_up) {
           var def = Kinds.Get(pin.Kind);
-          var taken = Nearest(StringExtensionMethods.GetStableHashCode(pin.Source ?? ""), pin.Pos, Mathf.Max(Fold3, def?.Fold ?? 0f),
+          var taken = Nearest(StringExtensionMethods.GetStableHashCode(pin.Source ?? ""), pin.Pos, Mathf.Max(MarkReach, def?.Fold ?? 0f),
                   carrying, other => UnderAnother(other, pin));
           if (taken != null) { HandOver(pin, taken, carrying); continue; }
         }
@@ -665,10 +665,10 @@ namespace BrasaVo.Cartographer {
     }
 
     /// <summary>A thing gone for good: mined-out ore keeps its mark, crossed off, unless another
-    /// mark of its kind stands within Fold3 and marks the spot; anything else is taken off.</summary>
+    /// mark of its kind stands within MarkReach and marks the spot; anything else is taken off.</summary>
     private static void GoneForGood(Pin pin) {
       if (!Kinds.IsMined(StringExtensionMethods.GetStableHashCode(pin.Source ?? ""))
-          || Pins.Near(pin.Pos, Fold3).Any(q => q != pin && q.Kind == pin.Kind)) { Remove(pin.Id); return; }
+          || Pins.Near(pin.Pos, MarkReach).Any(q => q != pin && q.Kind == pin.Kind)) { Remove(pin.Id); return; }
       Pins.Remove(pin.Id); pin.Link = ZDOID.None; pin.MinedOut = pin.Crossed = true; Pins.Add(pin);
       if (!Added.Contains(pin)) Added.Add(pin);
       Changed();

@@ -223,9 +223,9 @@ namespace BrasaVo.Cartographer
 		/// <summary>How much bigger or smaller than usual each kind's pin is drawn.</summary>
 		private static readonly Dictionary<string, float> Sizes = new Dictionary<string, float> {
 			{ "grave",       1.4f },
-			{ "boss",        1.3f },
-			{ "dungeon",     1.35f }, { "village",   1.35f },
-			{ "fortress",    1.35f },
+			{ "boss",        GameBossSize },
+			{ "dungeon",     GameDungeonSize }, { "village",   GameDungeonSize },
+			{ "fortress",    GameDungeonSize },
 			{ "ruin",        1.25f }, { "tower",     1.25f },
 			{ "shipwreck",   1.25f }, { "stones",    1.25f },
 			{ "landmark",    1.25f }, { "treasure",  1.25f },
@@ -541,53 +541,53 @@ namespace BrasaVo.Cartographer
 		private static Dictionary<string, string> BuildPlaceNames() {
 			var names = new Dictionary<string, string>(StringComparer.Ordinal);
 			// Every key gets the same prefix. A prefab listed under two keys keeps the later one.
-			void eh(string key, string[] prefabs) { foreach (var p in prefabs) names[p] = "$brasavo_cartographer_place_" + key; }
-			eh("crypt",      new[] { "Crypt2", "Crypt3", "Crypt4" });
-			eh("trollcave",  new[] { "TrollCave02" });
-			eh("bearcave",   new[] { "BearCave" });
-			eh("sunkencrypt",new[] { "SunkenCrypt4" });
-			eh("frostcave",  new[] { "MountainCave02" });
-			eh("infestedmine",new[] { "Mistlands_DvergrTownEntrance1", "Mistlands_DvergrTownEntrance2" });
-			eh("putridhole", new[] { "MorgenHole1", "MorgenHole2", "MorgenHole3" });
-			eh("morkhalla",  new[] { "MorkBorg" });
-			eh("windingtunnels", new[] { "TheHole01" });
-			eh("greydwarfnest", new[] { "Greydwarf_camp1" });
-			eh("monument",   new[] { "CharredStone_Spawner" });
-			eh("mystery",    new[] { "PlaceofMystery1", "PlaceofMystery2" });
-			eh("tomb",       new[] { "PlaceofMystery3" });
-			eh("memorial",   new[] { "NorthMemorialPlace" });
-			eh("boulders",   new[] { "BigRockClearing" });
-			eh("harbour",    new[] { "Mistlands_Harbour1" });
-			eh("viaduct",    new[] { "Mistlands_Viaduct1", "Mistlands_Viaduct2" });
-			eh("icepond",    new[] { "IcePond1" });
-			eh("stonetower", new[] { "StoneTowerRuins03", "StoneTowerRuins04", "StoneTowerRuins05", "StoneTowerRuins05_leet", "StoneTowerRuins07", "StoneTowerRuins07_sunk",
+			void Name(string key, string[] prefabs) { foreach (var p in prefabs) names[p] = "$brasavo_cartographer_place_" + key; }
+			Name("crypt",      new[] { "Crypt2", "Crypt3", "Crypt4" });
+			Name("trollcave",  new[] { "TrollCave02" });
+			Name("bearcave",   new[] { "BearCave" });
+			Name("sunkencrypt",new[] { "SunkenCrypt4" });
+			Name("frostcave",  new[] { "MountainCave02" });
+			Name("infestedmine",new[] { "Mistlands_DvergrTownEntrance1", "Mistlands_DvergrTownEntrance2" });
+			Name("putridhole", new[] { "MorgenHole1", "MorgenHole2", "MorgenHole3" });
+			Name("morkhalla",  new[] { "MorkBorg" });
+			Name("windingtunnels", new[] { "TheHole01" });
+			Name("greydwarfnest", new[] { "Greydwarf_camp1" });
+			Name("monument",   new[] { "CharredStone_Spawner" });
+			Name("mystery",    new[] { "PlaceofMystery1", "PlaceofMystery2" });
+			Name("tomb",       new[] { "PlaceofMystery3" });
+			Name("memorial",   new[] { "NorthMemorialPlace" });
+			Name("boulders",   new[] { "BigRockClearing" });
+			Name("harbour",    new[] { "Mistlands_Harbour1" });
+			Name("viaduct",    new[] { "Mistlands_Viaduct1", "Mistlands_Viaduct2" });
+			Name("icepond",    new[] { "IcePond1" });
+			Name("stonetower", new[] { "StoneTowerRuins03", "StoneTowerRuins04", "StoneTowerRuins05", "StoneTowerRuins05_leet", "StoneTowerRuins07", "StoneTowerRuins07_sunk",
 				"StoneTowerRuins08", "StoneTowerRuins08_sunk", "StoneTowerRuins09", "StoneTowerRuins09_sunk", "StoneTowerRuins10", "StoneTowerRuins10_sunk", "StoneTower1", "StoneTower3", "Ruin3" });
-			eh("watchtower", new[] { "Mistlands_GuardTower1_new", "Mistlands_GuardTower1_ruined_new", "Mistlands_GuardTower1_ruined_new2", "Mistlands_GuardTower2_new", "Mistlands_GuardTower3_new", "Mistlands_GuardTower3_ruined_new" });
-			eh("lighthouse", new[] { "Mistlands_Lighthouse1_new" });
-			eh("charredtower",new[] { "CharredTowerRuins1", "CharredTowerRuins1_dvergr", "CharredTowerRuins2", "CharredTowerRuins3" });
-			eh("village",    new[] { "WoodVillage1", "WoodVillage2" });
-			eh("farm",       new[] { "WoodFarm1" });
-			eh("fulingvillage",new[] { "GoblinCamp2", "GoblinCamp2_1" });
-			eh("northvillage",new[] { "NorthVillage" });
-			eh("dolmen",     new[] { "Dolmen01", "Dolmen02", "Dolmen03" });
-			eh("stoneship",  new[] { "ShipSetting01", "ShipSetting02", "ShipSetting03" });
-			eh("giantbones", new[] { "Mistlands_Giant1", "Mistlands_Giant2" });
-			eh("giantarmour",new[] { "Mistlands_Swords1", "Mistlands_Swords2", "Mistlands_Swords3" });
-			eh("abandonedhouse",Numbered("WoodHouse", 1, 13));
-			eh("battleruin", new[] { "CombatRuin01" });
-			eh("stoneruin",  new[] { "Ruin1", "Ruin2" });
-			eh("stonehouse", new[] { "StoneHouse3", "StoneHouse4", "StoneHouse1_heath", "StoneHouse2_heath", "StoneHouse5_heath" });
-			eh("swamphut",   new[] { "SwampHut1", "SwampHut1_1", "SwampHut2", "SwampHut2_1", "SwampHut3", "SwampHut3_1", "SwampHut4", "SwampHut5" });
-			eh("swampruin",  new[] { "SwampRuin1", "SwampRuin2" });
-			eh("grave",      new[] { "Grave1", "MountainGrave01" });
-			eh("well",       new[] { "SwampWell1", "MountainWell1" });
-			eh("logcabin",   new[] { "AbandonedLogCabin02", "AbandonedLogCabin03", "AbandonedLogCabin04" });
-			eh("fulinghut",  new[] { "GoblinHut01", "GoblinHut02", "GoblinHut03" });
-			eh("excavation", new[] { "Mistlands_Excavation1", "Mistlands_Excavation2", "Mistlands_Excavation3" });
-			eh("charredruin",new[] { "CharredRuins1", "CharredRuins2", "CharredRuins3", "CharredRuins4", "AshlandRuins" });
-			eh("fortressruin",new[] { "FortressRuins" });
-			eh("hut",        new[] { "DN_hut01" });
-			eh("lumbercamp", new[] { "LumberCamp" });
+			Name("watchtower", new[] { "Mistlands_GuardTower1_new", "Mistlands_GuardTower1_ruined_new", "Mistlands_GuardTower1_ruined_new2", "Mistlands_GuardTower2_new", "Mistlands_GuardTower3_new", "Mistlands_GuardTower3_ruined_new" });
+			Name("lighthouse", new[] { "Mistlands_Lighthouse1_new" });
+			Name("charredtower",new[] { "CharredTowerRuins1", "CharredTowerRuins1_dvergr", "CharredTowerRuins2", "CharredTowerRuins3" });
+			Name("village",    new[] { "WoodVillage1", "WoodVillage2" });
+			Name("farm",       new[] { "WoodFarm1" });
+			Name("fulingvillage",new[] { "GoblinCamp2", "GoblinCamp2_1" });
+			Name("northvillage",new[] { "NorthVillage" });
+			Name("dolmen",     new[] { "Dolmen01", "Dolmen02", "Dolmen03" });
+			Name("stoneship",  new[] { "ShipSetting01", "ShipSetting02", "ShipSetting03" });
+			Name("giantbones", new[] { "Mistlands_Giant1", "Mistlands_Giant2" });
+			Name("giantarmour",new[] { "Mistlands_Swords1", "Mistlands_Swords2", "Mistlands_Swords3" });
+			Name("abandonedhouse",Numbered("WoodHouse", 1, 13));
+			Name("battleruin", new[] { "CombatRuin01" });
+			Name("stoneruin",  new[] { "Ruin1", "Ruin2" });
+			Name("stonehouse", new[] { "StoneHouse3", "StoneHouse4", "StoneHouse1_heath", "StoneHouse2_heath", "StoneHouse5_heath" });
+			Name("swamphut",   new[] { "SwampHut1", "SwampHut1_1", "SwampHut2", "SwampHut2_1", "SwampHut3", "SwampHut3_1", "SwampHut4", "SwampHut5" });
+			Name("swampruin",  new[] { "SwampRuin1", "SwampRuin2" });
+			Name("grave",      new[] { "Grave1", "MountainGrave01" });
+			Name("well",       new[] { "SwampWell1", "MountainWell1" });
+			Name("logcabin",   new[] { "AbandonedLogCabin02", "AbandonedLogCabin03", "AbandonedLogCabin04" });
+			Name("fulinghut",  new[] { "GoblinHut01", "GoblinHut02", "GoblinHut03" });
+			Name("excavation", new[] { "Mistlands_Excavation1", "Mistlands_Excavation2", "Mistlands_Excavation3" });
+			Name("charredruin",new[] { "CharredRuins1", "CharredRuins2", "CharredRuins3", "CharredRuins4", "AshlandRuins" });
+			Name("fortressruin",new[] { "FortressRuins" });
+			Name("hut",        new[] { "DN_hut01" });
+			Name("lumbercamp", new[] { "LumberCamp" });
 			return names;
 		}
 
@@ -609,7 +609,7 @@ namespace BrasaVo.Cartographer
 			// The Unity bool test also treats a destroyed scene as missing.
 			if (Localization.instance == null || !ZNetScene.instance) return null;
 			var c = ZNetScene.instance.GetPrefab(creature)?.GetComponent<Character>();
-			return (UnityEngine.Object)c && !string.IsNullOrEmpty(c.m_name) ? Localization.instance.Localize(c.m_name) : null;
+			return c && !string.IsNullOrEmpty(c.m_name) ? Localization.instance.Localize(c.m_name) : null;
 		}
 		/// <summary>The boss a pin of the game's stands for, by the pin's name or its translation.</summary>
 		public static string BossNameForPin(string pinName) {

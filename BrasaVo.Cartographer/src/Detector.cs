@@ -68,7 +68,7 @@ namespace BrasaVo.Cartographer
                 Vector3 pos = zdo.GetPosition();
                 // Only objects within MaxHeight vertically and 250 horizontally are considered.
                 if (Mathf.Abs(pos.y - me.y) > MaxHeight) continue;
-                if (Flat(pos, me) > 250f) continue;
+                if (Flat(pos, me) > Kinds.Gather) continue;
 
                 // Spawners are recorded before the buried and planted filters, so a place can
                 // still be tied to a spawner that is not itself proposed.
@@ -147,7 +147,7 @@ namespace BrasaVo.Cartographer
                 // included, since its own distance is 0.
                 var reaching = instances
                     .Where(z => InSight(me, z.pos, Kinds.ThingReach(find)))
-                    .Select(z => (cur: z.zdo, near: instances.Where(o => Flat(o.pos, z.pos) <= 10f).ToList()))
+                    .Select(z => (cur: z.zdo, near: instances.Where(o => Flat(o.pos, z.pos) <= Kinds.ClusterSpan).ToList()))
                     .ToList();
                 if (reaching.Count == 0) continue;
 
@@ -242,7 +242,7 @@ namespace BrasaVo.Cartographer
             foreach (ZDO zdo in Instances.Invoke(scene).Keys)
             {
                 if (zdo == null || !zdo.IsValid() || !_treePrefabs.Contains(zdo.GetPrefab())) continue;
-                if (Flat(zdo.GetPosition(), me) > 20f) continue;
+                if (Flat(zdo.GetPosition(), me) > Kinds.TreeRadius) continue;
                 if (Mathf.Abs(zdo.GetPosition().y - me.y) > MaxHeight) continue;
                 n++;
             }
@@ -276,7 +276,7 @@ namespace BrasaVo.Cartographer
         /// <summary>
         /// Falls back to the raw key when no localization exists.
         /// </summary>
-        internal static string ec(string key, params string[] words) =>
+        internal static string Localize(string key, params string[] words) =>
             Localization.instance != null ? Localization.instance.Localize(key, words) : key;
 
         // How much can be seen now, and what is acting on it.
@@ -286,13 +286,13 @@ namespace BrasaVo.Cartographer
             {
                 // A factor of 0.8 gives "-20", 1.25 gives "+25", and 0 gives "-100".
                 int points = Mathf.RoundToInt((l - 1f) * 100f);
-                return ec("$brasavo_cartographer_sight_change", (points > 0 ? "+" : "") + points);
+                return Localize("$brasavo_cartographer_sight_change", (points > 0 ? "+" : "") + points);
             }
 
             var rows = new List<SightRow>();
             if (!CartographerItem.Active(player))
             {
-                rows.Add(new SightRow { Icon = NoCartographerIcon, Text = ec("$brasavo_cartographer_sight_nocartographer") + ": " + Change(0f), Rules = true });
+                rows.Add(new SightRow { Icon = NoCartographerIcon, Text = Localize("$brasavo_cartographer_sight_nocartographer") + ": " + Change(0f), Rules = true });
                 return (0, rows);
             }
 
@@ -302,7 +302,7 @@ namespace BrasaVo.Cartographer
             // In the Mistlands outside a demister field, nothing is sought at any range.
             if (biome == Heightmap.Biome.Mistlands && Kinds.MistSight && !MistClearedAt(at))
             {
-                rows.Add(new SightRow { Icon = MistIcon, Text = ec("$brasavo_cartographer_sight_mist_dark") + ": " + Change(0f), Rules = true });
+                rows.Add(new SightRow { Icon = MistIcon, Text = Localize("$brasavo_cartographer_sight_mist_dark") + ": " + Change(0f), Rules = true });
                 return (0, rows);
             }
 
@@ -330,7 +330,7 @@ namespace BrasaVo.Cartographer
                 if (Mathf.Approximately(effects[i].Item1, total) && ruling < 0) ruling = i;
             // The ruling row comes first, then the rest from lowest factor to highest.
             foreach (int i in Enumerable.Range(0, effects.Count).OrderBy(i => i != ruling).ThenBy(i => effects[i].Item1))
-                rows.Add(new SightRow { Icon = effects[i].Item2, Text = ec(effects[i].Item3) + ": " + Change(effects[i].Item1), Rules = i == ruling });
+                rows.Add(new SightRow { Icon = effects[i].Item2, Text = Localize(effects[i].Item3) + ": " + Change(effects[i].Item1), Rules = i == ruling });
             // A total of 0.734 gives 73.
             return (Mathf.RoundToInt(total * 100f), rows);
         }

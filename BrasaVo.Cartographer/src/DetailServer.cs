@@ -99,7 +99,7 @@ namespace BrasaVo.Cartographer
         private static readonly HashSet<long> Checking = new HashSet<long>();
         private static readonly HashSet<long> Filled = new HashSet<long>();
         /// <summary>
-        /// Guards ToPaint, Painted_ and InHand, which the painter thread shares. It is also the
+        /// Guards ToPaint, Finished and InHand, which the painter thread shares. It is also the
         /// monitor the painter waits on.
         /// </summary>
         private static readonly object Lock = new object();
@@ -108,7 +108,7 @@ namespace BrasaVo.Cartographer
         /// <summary>
         /// Finished jobs waiting to be taken on the main thread.
         /// </summary>
-        private static readonly Queue<TilePainter.Job> Painted_ = new Queue<TilePainter.Job>();
+        private static readonly Queue<TilePainter.Job> Finished = new Queue<TilePainter.Job>();
 
         // Every tile given to the painter whose answer hasn't come back yet.
         private static readonly HashSet<long> InHand = new HashSet<long>();
@@ -217,7 +217,7 @@ namespace BrasaVo.Cartographer
             lock (Lock)
             {
                 ToPaint.Clear();
-                Painted_.Clear();
+                Finished.Clear();
                 InHand.Clear();
             }
             _dirty = false;
@@ -244,7 +244,7 @@ namespace BrasaVo.Cartographer
                 lock (Lock)
                 {
                     ToPaint.Clear();
-                    Painted_.Clear();
+                    Finished.Clear();
                     InHand.Clear();
                 }
                 Tiles.Clear();
@@ -561,11 +561,11 @@ namespace BrasaVo.Cartographer
                 TilePainter.Job job;
                 lock (Lock)
                 {
-                    if (Painted_.Count == 0)
+                    if (Finished.Count == 0)
                     {
                         return;
                     }
-                    job = Painted_.Dequeue();
+                    job = Finished.Dequeue();
                     InHand.Remove(Detail.Key(job.Tx, job.Tz));
                 }
                 // The map was turned off while this job was being painted, so the result is
@@ -700,7 +700,7 @@ namespace BrasaVo.Cartographer
                 }
                 lock (Lock)
                 {
-                    Painted_.Enqueue(job);
+                    Finished.Enqueue(job);
                 }
             }
         }

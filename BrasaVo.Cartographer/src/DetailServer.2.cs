@@ -66,7 +66,7 @@ namespace BrasaVo.Cartographer
         /// Jobs come back here from the painting thread; only TakeFinished, on the main thread,
         /// moves them into Tiles.
         /// </summary>
-        static readonly Queue<TilePainter.Job> Painted_ = new Queue<TilePainter.Job>();
+        static readonly Queue<TilePainter.Job> Finished = new Queue<TilePainter.Job>();
         // The tiles a job is out for, so that none is queued twice.
         static readonly HashSet<long> InHand = new HashSet<long>();
 
@@ -192,7 +192,7 @@ namespace BrasaVo.Cartographer
             lock (Lock)
             {
                 ToPaint.Clear();
-                Painted_.Clear();
+                Finished.Clear();
                 InHand.Clear();
             }
             _dirty = false;
@@ -220,7 +220,7 @@ namespace BrasaVo.Cartographer
                 lock (Lock)
                 {
                     ToPaint.Clear();
-                    Painted_.Clear();
+                    Finished.Clear();
                     InHand.Clear();
                 }
                 Tiles.Clear();
@@ -551,11 +551,11 @@ namespace BrasaVo.Cartographer
                 TilePainter.Job job;
                 lock (Lock)
                 {
-                    if (Painted_.Count == 0)
+                    if (Finished.Count == 0)
                     {
                         return;
                     }
-                    job = Painted_.Dequeue();
+                    job = Finished.Dequeue();
                     // InHand is cleared even when detail has been turned off, so the key can be
                     // queued again later.
                     InHand.Remove(Detail.Key(job.Tx, job.Tz));
@@ -695,7 +695,7 @@ namespace BrasaVo.Cartographer
                 }
                 lock (Lock)
                 {
-                    Painted_.Enqueue(job);
+                    Finished.Enqueue(job);
                 }
             }
         }

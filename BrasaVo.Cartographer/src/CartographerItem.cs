@@ -66,18 +66,18 @@ namespace BrasaVo.Cartographer
             if (Built.Count == 4)
                 return true;
 
-            var wisplight   = scene.GetPrefab("LuredWisp");
+            var luredWisp   = scene.GetPrefab("LuredWisp");
             var wisp        = scene.GetPrefab("Wisp");
             var demister    = scene.GetPrefab("Demister");
             var raspberry   = scene.GetPrefab("Raspberry");
             var wood        = scene.GetPrefab("Wood");
-            var forge       = scene.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
+            var workbench   = scene.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
             var source      = demister?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_equipStatusEffect as SE_Demister;
 
             // The game's own lookups come back empty until the game has loaded everything, so hold off until it
             // all exists.
-            if (wisplight == null || wisp == null || demister == null || raspberry == null || wood == null
-                || source == null || source.m_ballPrefab == null || forge == null)
+            if (luredWisp == null || wisp == null || demister == null || raspberry == null || wood == null
+                || source == null || source.m_ballPrefab == null || workbench == null)
             {
                 Plugin.Log.LogWarning("The game's wisps, Wisplight, raspberries or wood are not there yet; "
                     + "the Cartographer waits for them");
@@ -93,60 +93,60 @@ namespace BrasaVo.Cartographer
                 Object.DontDestroyOnLoad(_holder);
             }
 
-            var redOrb = Copy(wisp, WispItemName);
-            var orb = redOrb.GetComponent<ItemDrop>().m_itemData.m_shared;
-            orb.m_name = "$item_brasavo_redwisp";
-            orb.m_description = "$item_brasavo_redwisp_description";
-            Redden(redOrb, 0.9f, 2.5f);
+            var wispItem = Copy(wisp, WispItemName);
+            var wispShared = wispItem.GetComponent<ItemDrop>().m_itemData.m_shared;
+            wispShared.m_name = "$item_brasavo_redwisp";
+            wispShared.m_description = "$item_brasavo_redwisp_description";
+            Redden(wispItem, 0.9f, 2.5f);
             if (Graphics)
-                orb.m_icons = orb.m_icons.Select(Hue).ToArray();
+                wispShared.m_icons = wispShared.m_icons.Select(Hue).ToArray();
 
             var cartographer = Copy(demister, ItemName);
             // A blue clearing in the mist around the player is no part of a red relic.
             RemoveMistClearing(cartographer);
-            var m = cartographer.GetComponent<ItemDrop>().m_itemData.m_shared;
-            m.m_name = "$item_brasavo_cartographer";
-            m.m_description = "$item_brasavo_cartographer_description";
+            var cartographerShared = cartographer.GetComponent<ItemDrop>().m_itemData.m_shared;
+            cartographerShared.m_name = "$item_brasavo_cartographer";
+            cartographerShared.m_description = "$item_brasavo_cartographer_description";
             // Misc with no equip effect, so the relic grants nothing of the demister's. Its effect
             // comes only through Keep.
-            m.m_itemType = ItemDrop.ItemData.ItemType.Misc;
-            m.m_equipStatusEffect = null;
-            m.m_maxStackSize = 1;
-            m.m_teleportable = true;
+            cartographerShared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
+            cartographerShared.m_equipStatusEffect = null;
+            cartographerShared.m_maxStackSize = 1;
+            cartographerShared.m_teleportable = true;
             Redden(cartographer, 0.6f, 3.0f);
             if (Graphics)
-                m.m_icons = m.m_icons.Select(Hue).ToArray();
+                cartographerShared.m_icons = cartographerShared.m_icons.Select(Hue).ToArray();
 
             // The demister's ball, red, for the status effect; and a copy of it without its network parts,
             // its light levels or its start sound, for darts.
-            var dart = Copy(source.m_ballPrefab, BallName);
-            RemoveMistClearing(dart);
-            Redden(dart, 0.6f, 3.5f);
+            var ball = Copy(source.m_ballPrefab, BallName);
+            RemoveMistClearing(ball);
+            Redden(ball, 0.6f, 3.5f);
 
             // Copied from the already reddened ball, so it shares its red materials and needs no
             // second Redden.
-            var crystal = Copy(dart, DartName);
-            Object.DestroyImmediate(crystal.GetComponent<ZSyncTransform>());
-            Object.DestroyImmediate(crystal.GetComponent<ZNetView>());
-            foreach (var light in crystal.GetComponentsInChildren<LightLod>(true))
+            var dart = Copy(ball, DartName);
+            Object.DestroyImmediate(dart.GetComponent<ZSyncTransform>());
+            Object.DestroyImmediate(dart.GetComponent<ZNetView>());
+            foreach (var light in dart.GetComponentsInChildren<LightLod>(true))
                 Object.DestroyImmediate(light);
 
             // DartPrefab exposes the stripped copy. The networked ball stays under BallName, in
             // Built and on the effect.
-            _dart = crystal;
+            _dart = dart;
             // Without that child nothing is removed.
-            var vanish = _dart.transform.Find("effects/SFX Start");
-            if (vanish != null)
-                Object.DestroyImmediate(vanish.gameObject);
+            var startSound = _dart.transform.Find("effects/SFX Start");
+            if (startSound != null)
+                Object.DestroyImmediate(startSound.gameObject);
 
             // The game's beam from a crafting station to its extension, copied without its network view and made
             // red, to draw a stream from a wisp to what it points at.
-            var wire = ConnectionBeam();
-            if (wire != null)
+            var beam = ConnectionBeam();
+            if (beam != null)
             {
                 // The stream is not put in Built, so it is never registered with the scene or the
                 // database.
-                _stream = Copy(wire, StreamName);
+                _stream = Copy(beam, StreamName);
                 foreach (var view in _stream.GetComponentsInChildren<ZNetView>(true))
                     Object.DestroyImmediate(view);
                 Redden(_stream, 0.6f, 3f);
@@ -156,37 +156,37 @@ namespace BrasaVo.Cartographer
                     + "was not found; the wisp flies out with no stream");
 
             // The pickable red wisp: the game's lured wisp without its luring.
-            var node = Copy(wisplight, "BrasaVo_RedWisp");
-            // Immediate, so later lookups on the node no longer see the luring component.
-            Object.DestroyImmediate(node.GetComponent<LuredWisp>());
-            node.GetComponent<ZNetView>().m_persistent = true;
-            var pickable = node.GetComponent<Pickable>();
-            pickable.m_itemPrefab = redOrb;
+            var redWisp = Copy(luredWisp, ServerWork.RedWispPrefab);
+            // Immediate, so later lookups on the red wisp no longer see the luring component.
+            Object.DestroyImmediate(redWisp.GetComponent<LuredWisp>());
+            redWisp.GetComponent<ZNetView>().m_persistent = true;
+            var pickable = redWisp.GetComponent<Pickable>();
+            pickable.m_itemPrefab = wispItem;
             // One red wisp per pick, back after three minutes.
             pickable.m_amount = 1;
             pickable.m_respawnTimeMinutes = 3.0f;
             pickable.m_overrideName = "$item_brasavo_redwisp";
             // The ball and its effects go under "visual", which hides when picked; the colliders go under "night".
-            var gate = new GameObject("night");
-            gate.transform.SetParent(node.transform, false);
-            var visible = new GameObject("visual");
-            visible.transform.SetParent(gate.transform, false);
+            var night = new GameObject("night");
+            night.transform.SetParent(redWisp.transform, false);
+            var visual = new GameObject("visual");
+            visual.transform.SetParent(night.transform, false);
             // Copied to a list first, because reparenting children while enumerating the transform
             // would change the enumeration. Children that are neither the ball, the effects nor
-            // colliders stay directly under the node.
-            foreach (Transform child in node.transform.Cast<Transform>().ToList())
+            // colliders stay directly under the red wisp.
+            foreach (Transform child in redWisp.transform.Cast<Transform>().ToList())
             {
                 if (child.name == "demister_ball" || child.name == "effects")
-                    child.SetParent(visible.transform, false);
+                    child.SetParent(visual.transform, false);
                 else if (child.GetComponent<Collider>() != null)
-                    child.SetParent(gate.transform, false);
+                    child.SetParent(night.transform, false);
             }
             // Only "visual" hides on picking. The colliders stay under "night" and remain.
-            pickable.m_hideWhenPicked = visible;
-            node.AddComponent<RedWisp>();
+            pickable.m_hideWhenPicked = visual;
+            redWisp.AddComponent<RedWisp>();
             // Runs after the reparenting. The search includes inactive children, so nothing under
             // the new parents is missed.
-            Redden(node, 1.0f, 4.0f);
+            Redden(redWisp, 1.0f, 4.0f);
 
             _recipe = ScriptableObject.CreateInstance<Recipe>();
             _recipe.name = "Recipe_BrasaVo_Cartographer";
@@ -194,12 +194,12 @@ namespace BrasaVo.Cartographer
             _recipe.m_amount = 1;
             _recipe.m_enabled = true;
             // At the workbench: a red wisp, five raspberries and two wood.
-            _recipe.m_craftingStation = forge;
+            _recipe.m_craftingStation = workbench;
             _recipe.m_repairStation = null;
             _recipe.m_minStationLevel = 1;
             _recipe.m_resources = new[]
             {
-                new Piece.Requirement { m_resItem = redOrb.GetComponent<ItemDrop>(),  m_amount = 1, m_recover = true },
+                new Piece.Requirement { m_resItem = wispItem.GetComponent<ItemDrop>(),  m_amount = 1, m_recover = true },
                 new Piece.Requirement { m_resItem = raspberry.GetComponent<ItemDrop>(), m_amount = 5, m_recover = false },
                 new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 2, m_recover = true },
             };
@@ -211,16 +211,16 @@ namespace BrasaVo.Cartographer
             // Taken after the icons are reddened, so the effect shows the red icon whenever there
             // is graphics.
             effect.m_icon = cartographer.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons.FirstOrDefault();
-            effect.m_ballPrefab = dart;
+            effect.m_ballPrefab = ball;
             effect.m_ttl = 0f;
             _effect = effect;
 
             // Built is filled only here, after every step has succeeded, so its count is always 0
             // or 4. A failed build leaves it empty and the next call tries again.
-            Built[WispItemName] = redOrb;
+            Built[WispItemName] = wispItem;
             Built[ItemName]     = cartographer;
-            Built[BallName]     = dart;
-            Built["BrasaVo_RedWisp"] = node;
+            Built[BallName]     = ball;
+            Built[ServerWork.RedWispPrefab] = redWisp;
 
             Plugin.Log.LogInfo("Cartographer, red wisps and their light made");
 

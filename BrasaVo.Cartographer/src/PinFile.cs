@@ -91,10 +91,10 @@ namespace BrasaVo.Cartographer {
                 sb.AppendLine($"wisp\t{w.UserID.ToString(CultureInfo.InvariantCulture)}\t{w.ID.ToString(CultureInfo.InvariantCulture)}");
             // Ordered by id so an unchanged set writes the same text each time.
             foreach (var p in pins.All.OrderBy(p => p.Id)) {
-                var kind = (p.Source ?? "").GetStableHashCode();
+                var hash = (p.Source ?? "").GetStableHashCode();
                 // Pins whose source counts as one-off or buried are written with ZDOID.None,
                 // whatever link they hold.
-                var link = Kinds.IsOneOff(kind) || Kinds.IsBuried(kind) ? ZDOID.None : p.Link;
+                var link = Kinds.IsOneOff(hash) || Kinds.IsBuried(hash) ? ZDOID.None : p.Link;
                 // Column order must match the indices in Read: f[1] is the id, through f[13] for
                 // mined out.
                 sb.AppendLine(string.Join("\t", new[] {
@@ -249,7 +249,7 @@ namespace BrasaVo.Cartographer {
                                 Hidden = f.Length > 11 && f[11] == "1",
                                 Count = f.Length > 12 && int.TryParse(f[12], NumberStyles.Integer,
                                             CultureInfo.InvariantCulture, out var count) && count > 0
-                                        ? Math.Min(count, 999)
+                                        ? Math.Min(count, Kinds.MostCounted)
                                         : 0,
                                 MinedOut = f.Length > 13 && f[13] == "1"
                             };

@@ -18,7 +18,7 @@ namespace BrasaVo.Cartographer
     {
         public const string PluginGuid = "com.brasavo.cartographer";
         public const string PluginName = "BrasaVo Cartographer";
-        public const string PluginVersion = "0.10.9";
+        public const string PluginVersion = ModVersion.Value;
 
         const int RequiredCoreApi = 3;
 

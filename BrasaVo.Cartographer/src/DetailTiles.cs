@@ -59,12 +59,12 @@ namespace BrasaVo.Cartographer
         public static void Put(long key, uint signature, byte[] png)
         {
             var now = Time.unscaledTime;
-            Texture2D could = null;
+            Texture2D before = null;
 
             // The texture the tile was shown with so far stays, to be faded out under the new one.
             if (All.TryGetValue(key, out var had))
             {
-                could = had.Texture;
+                before = had.Texture;
                 // A fade still in progress is cut short, so that only one texture ever fades under
                 // the new one.
                 if (had.Before != null)
@@ -74,13 +74,13 @@ namespace BrasaVo.Cartographer
             }
             if (Fading.TryGetValue(key, out var fading))
             {
-                if (could == null)
+                if (before == null)
                 {
-                    could = fading.Current;
+                    before = fading.Current;
                 }
                 else
                 {
-                    // `could` was the now-faded-in texture; the still-fading one goes too.
+                    // `before` was the now-faded-in texture; the still-fading one goes too.
                     UnityEngine.Object.Destroy(fading.Current);
                 }
                 Fading.Remove(key);
@@ -94,20 +94,20 @@ namespace BrasaVo.Cartographer
             {
                 Empty.Remove(key);
             }
-            if (empty || (signature & 0xFF) != 20)
+            if (empty || (signature & Detail.StyleMask) != Detail.Style)
             {
                 // Gone back to nothing, or drawn another way than this version draws: the tile is
                 // taken off the map, and what it was shown with fades away.
                 All.Remove(key);
-                if (could != null)
+                if (before != null)
                 {
-                    Fading[key] = (could, now);
+                    Fading[key] = (before, now);
                 }
             }
             else
             {
                 // Texture starts out null and is decoded from the PNG on first use by TextureOf.
-                All[key] = new Tile { Signature = signature, Png = png, Before = could, ChangedAt = now };
+                All[key] = new Tile { Signature = signature, Png = png, Before = before, ChangedAt = now };
             }
             Version++;
         }

@@ -59,7 +59,7 @@ namespace BrasaVo.Cartographer
             if (tail != null && tail.Length >= 4)
             {
                 var p = new ZPackage(tail);
-                pin.Count = Mathf.Clamp(p.ReadInt(), 0, 999);
+                pin.Count = Mathf.Clamp(p.ReadInt(), 0, Kinds.MostCounted);
                 if (tail.Length >= 5) pin.MinedOut = p.ReadBool();
             }
             return pin;

@@ -276,7 +276,7 @@ internal static class BaseCover
                     if (capsule.direction == 1 && Vector3.Angle(area.transform.up, Vector3.up) < 1f)
                         half = Mathf.Max(0f, capsule.height * Mathf.Abs(scale.y) * 0.5f - radius);
                 }
-                if (radius < LongestWait) continue;
+                if (radius < 1f) continue;
                 areas.Add(new Area
                 {
                     Offset = prefab.transform.InverseTransformPoint(area.transform.TransformPoint(sphere != null ? sphere.center : area.GetComponent<CapsuleCollider>().center)),
@@ -366,7 +366,7 @@ internal static class BaseCover
             least = Mathf.Min(least, ground);
             far = Mathf.Max(far, ground);
         }
-        if (far < LongestWait) return false;
+        if (far < 1f) return false;
 
         shape = new CoverShape { X = c.x, Z = c.z, R = far };
         // When the rays differ by under 0.15 m the shape is sent as a plain circle. It takes the

@@ -92,7 +92,7 @@ sealed class CartographerDart : MonoBehaviour
         var range = Kinds.SystemMaxRange;
         var hidden = Plugin.Hidden;
         int pick = -1;
-        float keep = float.MaxValue;
+        float nearest = float.MaxValue;
         for (int i = 0; i < marks.Count; i++)
         {
             // Indexing is safe here because every mark whose pin left ById was removed above.
@@ -100,13 +100,13 @@ sealed class CartographerDart : MonoBehaviour
             // Horizontal distance only, so height differences never count toward range.
             var gap = new Vector2(pin.Pos.x - here.x, pin.Pos.z - here.z).magnitude;
             // Using >= keeps the earlier mark when two are equally close.
-            if (gap > range || hidden.Contains(pin.Kind) || gap >= keep
+            if (gap > range || hidden.Contains(pin.Kind) || gap >= nearest
                 || Character.InInterior(pin.Pos) || !Kinds.BigEnough(pin))
             {
                 continue;
             }
             pick = i;
-            keep = gap;
+            nearest = gap;
         }
 
         if (pick < 0)
@@ -142,7 +142,7 @@ sealed class CartographerDart : MonoBehaviour
     {
         var dart = UnityEngine.Object.Instantiate(
             DartPrefab, ball.transform.position, ball.transform.rotation);
-        dart.name = "BrasaVo_CartographerDart";
+        dart.name = CartographerItem.DartName;
 
         // Pre-warm the dart's effects so they show at once.
         foreach (var ps in dart.GetComponentsInChildren<ParticleSystem>())
@@ -166,7 +166,7 @@ sealed class CartographerDart : MonoBehaviour
             me._stream = UnityEngine.Object.Instantiate(
                 CartographerItem.StreamPrefab, ball.transform.position,
                 Quaternion.identity);
-            me._stream.name = "BrasaVo_CartographerStream";
+            me._stream.name = CartographerItem.StreamName;
             foreach (var ps in me._stream.GetComponentsInChildren<ParticleSystem>())
             {
                 // Half the prefab's own rate; scaled by the stream's length in AimStream.

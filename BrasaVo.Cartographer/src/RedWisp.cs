@@ -83,9 +83,9 @@ namespace BrasaVo.Cartographer {
 
             // kept within a band above the ground right under where it bobs to
             if (ZoneSystem.instance != null &&
-                ZoneSystem.instance.GetGroundHeight(at, out var ground2)) {
+                ZoneSystem.instance.GetGroundHeight(at, out var groundBelow)) {
                 // With ground at 10 the wisp stays between 11.2 and 12.4.
-                at.y = Mathf.Clamp(at.y, ground2 + MinAbove, ground2 + MaxAbove);
+                at.y = Mathf.Clamp(at.y, groundBelow + MinAbove, groundBelow + MaxAbove);
             }
 
             // once it has been picked and comes back, it flies in from a point off to one side

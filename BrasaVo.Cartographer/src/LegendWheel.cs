@@ -40,7 +40,7 @@ static class LegendWheel
         if (Player.m_localPlayer != null && CenterMap != null)
         {
             // The map offset is added so the map recentres where UpdateMap would have put it.
-            CenterMap.Invoke(__instance, [(Vector3)Player.m_localPlayer.transform.position + MapOffset(__instance)]);
+            CenterMap.Invoke(__instance, [Player.m_localPlayer.transform.position + MapOffset(__instance)]);
         }
 
         var cam = Utils.GetMainCamera();

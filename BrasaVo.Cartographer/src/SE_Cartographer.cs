@@ -28,7 +28,7 @@ public class SE_Cartographer : StatusEffect
         {
             return null;
         }
-        return player.GetSEMan().GetStatusEffect("BrasaVo_SE_Cartographer".GetStableHashCode())
+        return player.GetSEMan().GetStatusEffect(CartographerItem.EffectName.GetStableHashCode())
             as SE_Cartographer;
     }
 
