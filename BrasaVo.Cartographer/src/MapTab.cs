@@ -2175,7 +2175,7 @@ namespace BrasaVo.Cartographer
             // centre.
             if (v.DetailAlpha > 0)
             {
-                const float metersPerTile = 32f;
+                const float metersPerTile = Detail.TileSize;
                 float x0 = uv.xMin * size - size / 2f, x1 = uv.xMax * size - size / 2f;
                 float z0 = uv.yMin * size - size / 2f, z1 = uv.yMax * size - size / 2f;
                 // The tiles in view are asked for
